@@ -507,7 +507,7 @@ public partial class MainForm : Form
         // keeps the configured value.
         if (host.Contains(':'))
         {
-            var parts = host.Split(':', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var parts = host.Split(':').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
             if (parts.Length >= 1) host = parts[0];
             if (parts.Length >= 2 && int.TryParse(parts[1], out var parsedPort)) port = parsedPort;
         }

@@ -137,6 +137,8 @@ public partial class MainForm : Form
         root.Controls.Add(BuildCallListStrip(), 0, 1);
         root.Controls.Add(BuildMainGrid(), 0, 2);
         Controls.Add(root);
+        // In front of the menu, so the fill takes only the room below the menu bar.
+        root.BringToFront();
     }
 
     private Control BuildCallListStrip()

@@ -88,6 +88,8 @@ public sealed class CustomerListForm : Form
             DefaultCellStyle = new DataGridViewCellStyle
             {
                 Padding = new Padding(6, 0, 6, 0),
+                Font = new Font(Theme.FontFamily, 10f),
+                ForeColor = Theme.TextDark,
                 SelectionBackColor = Color.FromArgb(219, 234, 254),
                 SelectionForeColor = Theme.TextDark
             },

@@ -64,7 +64,7 @@ public sealed class AppLicenseManager
             ? $"7-Tage-Demo gueltig bis {end.ToLocalTime():dd.MM.yyyy HH:mm}."
             : "Die 7-Tage-Demo ist abgelaufen. Bitte Lizenzschluessel eingeben.";
 
-        return new LicenseState(valid, text, true, end, IsUnlimited: false, IsDemo: true, Message: message);
+        return new LicenseState(valid, text, true, end, IsUnlimited: false, IsDemo: true, DetailMessage: message);
     }
 
     private void SaveLicenseInfo(IxroNorLicense license)
@@ -77,17 +77,17 @@ public sealed class AppLicenseManager
     private static LicenseState StateFromLicense(IxroNorLicense license)
     {
         if (license.IsUnlimited)
-            return new LicenseState(true, "Lizenz: unbegrenzt", true, null, IsUnlimited: true, IsDemo: false, Message: "Lizenz unbegrenzt gueltig.");
+            return new LicenseState(true, "Lizenz: unbegrenzt", true, null, IsUnlimited: true, IsDemo: false, DetailMessage: "Lizenz unbegrenzt gueltig.");
 
         var until = license.ExpiresUtc?.ToLocalTime().Date;
         if (until is null)
-            return new LicenseState(false, "Lizenz ungueltig", true, null, IsUnlimited: false, IsDemo: false, Message: "Ablaufdatum fehlt.");
+            return new LicenseState(false, "Lizenz ungueltig", true, null, IsUnlimited: false, IsDemo: false, DetailMessage: "Ablaufdatum fehlt.");
 
         var remaining = (until.Value - DateTimeOffset.Now.Date).Days;
         if (remaining < 0)
-            return new LicenseState(false, "Lizenz abgelaufen", true, until, IsUnlimited: false, IsDemo: false, Message: "Lizenz ist abgelaufen.");
+            return new LicenseState(false, "Lizenz abgelaufen", true, until, IsUnlimited: false, IsDemo: false, DetailMessage: "Lizenz ist abgelaufen.");
 
         var text = remaining == 0 ? "Lizenz: laeuft heute ab" : $"Lizenz: {remaining} Tage";
-        return new LicenseState(true, text, true, until, IsUnlimited: false, IsDemo: false, Message: $"Lizenz gueltig bis {until.Value:dd.MM.yyyy}.");
+        return new LicenseState(true, text, true, until, IsUnlimited: false, IsDemo: false, DetailMessage: $"Lizenz gueltig bis {until.Value:dd.MM.yyyy}.");
     }
 }

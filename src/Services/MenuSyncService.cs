@@ -422,3 +422,4 @@ public sealed class MenuSyncService
 }
 
 public sealed record MenuSyncResult(int Categories, int Products, string Message);
+public sealed record ImportedMenu(List<Category> Categories, List<Product> Products);

@@ -369,7 +369,7 @@ public sealed class VoipSipService : IDisposable
         var value = registrar.Trim().Replace("sip:", "", StringComparison.OrdinalIgnoreCase).Replace("sips:", "", StringComparison.OrdinalIgnoreCase).Replace(" ", "");
         var parts = value.Split(':', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length > 1 && int.TryParse(parts[^1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int p))
-            return (string.Join(':', parts[..^1]), p);
+            return (string.Join(':', parts.Take(parts.Length - 1)), p);
         return (value, fallbackPort);
     }
 

@@ -1,0 +1,11 @@
+using ModernPos.Models;
+
+namespace ModernPos;
+
+// Placeholders until the customers issue lands.
+public partial class MainForm : Form
+{
+    private void ApplyCustomer(Customer customer) { }
+    private void UpdateSaveButtonState() { }
+    private void OpenCustomerList() { }
+}

@@ -1,0 +1,46 @@
+using System.Reflection;
+using ModernPos.Data;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ModernPos.Tests;
+
+/// <summary>
+/// A fresh database per test where the program looks for it, and access to the private members
+/// through which the program joins its parts.
+/// </summary>
+public static class TestEnv
+{
+    /// <summary>
+    /// Points XDG_DATA_HOME at a new folder, so PosDatabase(null) and every MainForm use a new
+    /// database there; the FritzBox is pointed at this machine.
+    /// </summary>
+    public static PosDatabase FreshDatabase()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "modernpos-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        var db = new PosDatabase(null);
+        db.Initialize();
+        new SettingsRepository(db).Set("FritzBoxIp", "127.0.0.1");
+        return db;
+    }
+
+    public static T Get<T>(object target, string field) =>
+        (T)Find(target.GetType(), t => t.GetField(field, Flags)).GetValue(target)!;
+
+    public static void Set(object target, string field, object? value) =>
+        Find(target.GetType(), t => t.GetField(field, Flags)).SetValue(target, value);
+
+    public static object? Call(object target, string method, params object?[] args) =>
+        Find(target.GetType(), t => t.GetMethod(method, Flags)).Invoke(target, args);
+
+    private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    private static TMember Find<TMember>(Type? type, Func<Type, TMember?> lookup) where TMember : class
+    {
+        for (; type != null; type = type.BaseType)
+            if (lookup(type) is { } member) return member;
+        throw new MissingMemberException("member not found");
+    }
+}

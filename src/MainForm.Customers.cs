@@ -8,4 +8,5 @@ public partial class MainForm : Form
     private void ApplyCustomer(Customer customer) { }
     private void UpdateSaveButtonState() { }
     private void OpenCustomerList() { }
+    private void WireCustomerFields(Button searchButton, Button clearButton) { }
 }

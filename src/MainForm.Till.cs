@@ -9,4 +9,5 @@ public partial class MainForm : Form
     private void UpdateTotals() { }
     private void RefreshCart() { }
     private void ShowCartNotice(string text) { }
+    private void FillDriverCombo() { }
 }

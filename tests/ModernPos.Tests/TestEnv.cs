@@ -35,6 +35,9 @@ public static class TestEnv
     public static object? Call(object target, string method, params object?[] args) =>
         Find(target.GetType(), t => t.GetMethod(method, Flags)).Invoke(target, args);
 
+    public static object? CallStatic(Type type, string method, params object?[] args) =>
+        Find(type, t => t.GetMethod(method, Flags)).Invoke(null, args);
+
     private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
     private static TMember Find<TMember>(Type? type, Func<Type, TMember?> lookup) where TMember : class

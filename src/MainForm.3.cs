@@ -294,8 +294,10 @@ public partial class MainForm : Form
             return;
         }
         // UseShellExecute opens the PDF with the system's associated viewer; without it starting a
-        // .pdf path fails.
-        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        // .pdf path fails. Mono cannot shell-execute a document, so on Linux xdg-open opens it.
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + path + "\"")
+            : new ProcessStartInfo(path) { UseShellExecute = true });
     }
 
     private void ShowAbout()

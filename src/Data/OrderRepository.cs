@@ -250,7 +250,7 @@ public sealed class OrderRepository
     }
 
     /// <summary>Same number even when one side carries a country code: 0041… vs 0….</summary>
-    private static bool SamePhone(string normalizedNeedle, string storedPhone)
+    internal static bool SamePhone(string normalizedNeedle, string storedPhone)
     {
         var stored = CustomerRepository.NormalizePhone(storedPhone ?? "");
         if (string.IsNullOrWhiteSpace(normalizedNeedle) || string.IsNullOrWhiteSpace(stored))

@@ -19,6 +19,7 @@ public partial class MainForm : Form
     {
         var form = new SettingsForm(_settings, L10n.T("Settings"));
         form.Saved += ApplySettings;
+        form.AddButton("Liefergebiete", () => { using var areas = new DeliveryAreasForm(_deliveryAreas); areas.ShowDialog(form); });
         form.AddButton("Backup erstellen", () =>
         {
             form.Save();

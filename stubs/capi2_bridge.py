@@ -26,7 +26,7 @@ try:
 except OSError as e:
     say(f"STATUS|Anrufdatei nicht lesbar: {e}")
     sys.exit(1)
-say(f"STATUS|verbunden (Controller 1, Anrufe aus {calls})")
+say("STATUS|CAPI2 verbunden (Controller 1)")
 
 # Ends with the program that started it (it is then re-parented).
 line = ""

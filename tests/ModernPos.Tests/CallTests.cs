@@ -23,16 +23,17 @@ public class CallTests
         using var form = NewForm();
         try
         {
+            WaitFor(() => Line(form, "_fritzLine") == "FritzBox · verbunden");
+            // Only the form's own connection gets the lines (other programs may connect too).
+            var own = TestEnv.Get<TcpClient>(TestEnv.Get<FritzBoxService>(form, "_fritz"), "_client").Client.LocalEndPoint;
             WaitFor(() =>
             {
                 while (listener.Pending()) peers.Add(listener.AcceptTcpClient());
-                return Line(form, "_fritzLine") == "FritzBox · verbunden";
+                return peers.Any(p => p.Client.RemoteEndPoint.Equals(own));
             });
-            while (listener.Pending()) peers.Add(listener.AcceptTcpClient());
-            // Services of earlier forms may be connected too; every client gets the lines.
             var lines = Encoding.ASCII.GetBytes("14.12.25 12:00:00;CALL;0;0;0301234567;0799999999;SIP0;\r\n" +
                                                 "14.12.25 12:00:01;RING;1;0791234567;0301234567;SIP0;\r\n");
-            foreach (var peer in peers) try { peer.GetStream().Write(lines, 0, lines.Length); } catch (IOException) { }
+            peers.First(p => p.Client.RemoteEndPoint.Equals(own)).GetStream().Write(lines, 0, lines.Length);
 
             WaitFor(() => Calls(form).Count > 0);
             var entry = Assert.Single(Calls(form));

@@ -182,7 +182,8 @@ public sealed class KitchenTicketPrinter
             // Any line with no lowercase letters counts as a heading. The title, category name,
             // dashed rules, date line and all-caps item names or notes all print bold.
             Font currentFont = trimmed == "KUECHENBON" || trimmed.StartsWith("STORNO", StringComparison.OrdinalIgnoreCase) || trimmed == trimmed.ToUpperInvariant() ? headFont : font;
-            g.DrawString(trimmed, currentFont, Brushes.Black, new RectangleF(layout.LeftMargin, y, layout.PrintableWidth, currentFont.GetHeight(g) + 4f));
+            // NoClip: Mono keeps each layout rectangle's clip, so without it only the first two lines print.
+            g.DrawString(trimmed, currentFont, Brushes.Black, new RectangleF(layout.LeftMargin, y, layout.PrintableWidth, currentFont.GetHeight(g) + 4f), new StringFormat(StringFormatFlags.NoClip));
             y += currentFont.GetHeight(g) + 3f;
         }
     }

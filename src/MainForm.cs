@@ -63,8 +63,8 @@ public partial class MainForm : Form
     private FlowLayoutPanel? _callListPanel;
     private Label? _callListEmpty;
     private CallEntry? _currentCall;
-    private TextBox? _saveButton;
-    private TextBox? _lastOrderButton;
+    private Button? _saveButton;
+    private Button? _lastOrderButton;
     private TextBox? _customerSearchBox;
     private List<Category> _categories = [];
     private List<Driver> _drivers = [];

@@ -171,6 +171,7 @@ public sealed class KitchenTicketPrinter
 
     private static void Draw(Graphics g, string text, PrintLayout layout)
     {
+        PrintLayout.FitMonoPage(g);
         using Font font = new("Consolas", layout.FontSize + 1f);
         using Font headFont = new("Consolas", layout.BigFontSize + 1f, FontStyle.Bold);
         float y = layout.TopMargin;
@@ -182,8 +183,9 @@ public sealed class KitchenTicketPrinter
             // Any line with no lowercase letters counts as a heading. The title, category name,
             // dashed rules, date line and all-caps item names or notes all print bold.
             Font currentFont = trimmed == "KUECHENBON" || trimmed.StartsWith("STORNO", StringComparison.OrdinalIgnoreCase) || trimmed == trimmed.ToUpperInvariant() ? headFont : font;
-            // NoClip: Mono keeps each layout rectangle's clip, so without it only the first two lines print.
-            g.DrawString(trimmed, currentFont, Brushes.Black, new RectangleF(layout.LeftMargin, y, layout.PrintableWidth, currentFont.GetHeight(g) + 4f), new StringFormat(StringFormatFlags.NoClip));
+            // NoClip: Mono keeps each layout rectangle's clip, so without it only the first two lines print;
+            // NoWrap: a line wider than the substitute font allows runs on rather than breaking.
+            g.DrawString(trimmed, currentFont, Brushes.Black, new RectangleF(layout.LeftMargin, y, layout.PrintableWidth, currentFont.GetHeight(g) + 4f), new StringFormat(StringFormatFlags.NoClip | StringFormatFlags.NoWrap));
             y += currentFont.GetHeight(g) + 3f;
         }
     }

@@ -27,4 +27,16 @@ public sealed record PrintLayout(
     /// Subtracts both side margins and never goes below 40. For 80mm this is 302 - 10 = 292.
     /// </summary>
     public int PrintableWidth => Math.Max(40, PaperWidth - (int)Math.Ceiling(LeftMargin * 2));
+
+    /// <summary>
+    /// Mono draws on a printer page 100/72 too large, as if hundredths of an inch were points; this
+    /// scales the page back, elsewhere it does nothing.
+    /// </summary>
+    public static void FitMonoPage(Graphics g)
+    {
+        if (Type.GetType("Mono.Runtime") != null)
+        {
+            g.ScaleTransform(0.72f, 0.72f);
+        }
+    }
 }

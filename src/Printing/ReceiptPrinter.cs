@@ -156,11 +156,7 @@ public sealed partial class ReceiptPrinter
     /// </summary>
     private static void Draw(Graphics g, string text, PrintLayout layout)
     {
-        // Mono draws text on a printer page 100/72 too large, as if hundredths of an inch were points.
-        if (Type.GetType("Mono.Runtime") != null)
-        {
-            g.ScaleTransform(0.72f, 0.72f);
-        }
+        PrintLayout.FitMonoPage(g);
         using Font font = new("Consolas", layout.FontSize);
         using Font bold = new("Consolas", layout.FontSize, FontStyle.Bold);
         using Font head = new("Consolas", layout.BigFontSize, FontStyle.Bold);

@@ -174,13 +174,21 @@ public partial class MainForm : Form
     private void OpenExtraEditor() => OpenMenuEditor(3);
 
     /// <summary>
-    /// Opens the menu editor on the given tab and shows the changed menu afterwards; a category
-    /// that no longer exists gives way to the first one.
+    /// Opens the menu editor on the given tab and shows the changed menu afterwards.
     /// </summary>
     private void OpenMenuEditor(int tab)
     {
         using (var editor = new ProductEditorForm(_menuRepo, tab))
             editor.ShowDialog(this);
+        ReloadMenu();
+    }
+
+    /// <summary>
+    /// Shows the stored menu on the main screen; a category that no longer exists gives way to the
+    /// first one.
+    /// </summary>
+    private void ReloadMenu()
+    {
         _categories = _menuRepo.GetCategories();
         if (!_categories.Any(c => c.Id == _activeCategoryId))
             _activeCategoryId = _categories.FirstOrDefault()?.Id ?? 0;

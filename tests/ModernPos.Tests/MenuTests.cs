@@ -1,0 +1,236 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using ModernPos.Data;
+using ModernPos.Forms;
+using ModernPos.Models;
+using ModernPos.Services;
+
+namespace ModernPos.Tests;
+
+public class MenuTests
+{
+    [Fact]
+    public void CategoryAndProductMadeInTheDialogsShowOnTheMainScreen()
+    {
+        var db = TestEnv.FreshDatabase();
+        var repo = new MenuRepository(db);
+        using var form = new MainForm();
+
+        using var category = new CategoryEditDialog(new Category { SortOrder = 16, IsActive = true });
+        TestEnv.Get<TextBox>(category, "_name").Text = "Suppen";
+        TestEnv.Get<CheckBox>(category, "_kitchenPrint").Checked = true;
+        Assert.True(category.TryAccept());
+        category.Result.Id = repo.InsertCategory(category.Result);
+
+        using var product = new ProductEditDialog(new Product { CategoryId = category.Result.Id, Code = "P028", SortOrder = 10 }, repo.GetCategories());
+        TestEnv.Get<TextBox>(product, "_name").Text = "Calzone";
+        TestEnv.Get<NumericUpDown>(product, "_delivery").Value = 19m;
+        Assert.True(product.TryAccept());
+        repo.InsertProduct(product.Result);
+
+        TestEnv.Call(form, "ReloadMenu");
+        Assert.Contains(TestEnv.Get<List<Category>>(form, "_categories"), c => c.Name == "Suppen" && c.KitchenPrintEnabled);
+        var calzone = Assert.Single(repo.GetProductsByCategory(category.Result.Id));
+        Assert.Equal(("Calzone", "P028", 19m, 19m), (calzone.Name, calzone.Code, calzone.PriceFor(OrderMode.Delivery), calzone.PriceFor(OrderMode.Abholung)));
+    }
+
+    [Fact]
+    public void ProductDialogEditsACopyAndHandsBackTheCategoryWideChoices()
+    {
+        var repo = new MenuRepository(TestEnv.FreshDatabase());
+        var margherita = repo.GetProducts().First(p => p.Code == "MAR");
+        using var dlg = new ProductEditDialog(margherita, repo.GetCategories());
+        TestEnv.Get<NumericUpDown>(dlg, "_pickup").Value = 13m;
+        TestEnv.Get<ComboBox>(dlg, "_mode").SelectedItem = "Direkt";
+        TestEnv.Get<CheckBox>(dlg, "_applyMode").Checked = true;
+
+        Assert.True(dlg.TryAccept());
+        Assert.Equal(DialogResult.OK, dlg.DialogResult);
+        Assert.Equal((14.50m, "Keine"), (margherita.PricePickup, margherita.ExtraSelectionMode));
+        Assert.Equal((margherita.Id, margherita.CategoryId, 14.50m, 13m, "Direkt"),
+            (dlg.Result.Id, dlg.Result.CategoryId, dlg.Result.PriceFor(OrderMode.Delivery), dlg.Result.PriceFor(OrderMode.Abholung), dlg.Result.ExtraSelectionMode));
+        Assert.Equal((true, false), (dlg.ApplyModeToCategory, dlg.ApplyColorsToCategory));
+    }
+
+    [Fact]
+    public void GroupAndExtraMadeInTheDialogsAreSavedWithTheirGroup()
+    {
+        var repo = new MenuRepository(TestEnv.FreshDatabase());
+        using var group = new ExtraGroupEditDialog(new ExtraGroupInfo { SortOrder = 40, IsActive = true });
+        TestEnv.Get<TextBox>(group, "_name").Text = "Saucen";
+        Assert.True(group.TryAccept());
+        repo.InsertExtraGroup(group.Result);
+
+        using var extra = new ExtraEditDialog(new Extra { Group = "Mit", Code = "Z022" }, repo.GetExtraGroups());
+        TestEnv.Get<ComboBox>(extra, "_group").SelectedItem = "Saucen";
+        TestEnv.Get<TextBox>(extra, "_name").Text = "Knoblauchsauce";
+        TestEnv.Get<NumericUpDown>(extra, "_price").Value = 1m;
+        TestEnv.Get<TextBox>(extra, "_color").Text = "#FF8000";
+        TestEnv.Get<CheckBox>(extra, "_applyColors").Checked = true;
+        Assert.True(extra.TryAccept());
+        repo.InsertExtra(extra.Result);
+
+        Assert.True(extra.ApplyColorsToGroup);
+        var saved = Assert.Single(repo.GetExtrasByGroup("Saucen"));
+        Assert.Equal(("Z022", "Knoblauchsauce", 1m, "#FF8000"), (saved.Code, saved.Name, saved.Price, saved.ColorHex));
+    }
+
+    [Theory]
+    [InlineData("product", "_code", "Bitte eine Nummer eingeben.")]
+    [InlineData("product", "_name", "Bitte einen Namen eingeben.")]
+    [InlineData("category", "_name", "Bitte einen Namen eingeben.")]
+    [InlineData("group", "_name", "Bitte einen Namen eingeben.")]
+    [InlineData("extra", "_code", "Bitte einen Code eingeben.")]
+    [InlineData("extra", "_name", "Bitte einen Namen eingeben.")]
+    public void EmptyNameOrCodeIsRefusedInTheDialog(string kind, string field, string reason)
+    {
+        var repo = new MenuRepository(TestEnv.FreshDatabase());
+        using MenuEditDialog dlg = kind switch
+        {
+            "product" => new ProductEditDialog(repo.GetProducts()[0], repo.GetCategories()),
+            "category" => new CategoryEditDialog(repo.GetCategories()[0]),
+            "group" => new ExtraGroupEditDialog(repo.GetExtraGroups()[0]),
+            _ => new ExtraEditDialog(repo.GetExtras()[0], repo.GetExtraGroups())
+        };
+        TestEnv.Get<TextBox>(dlg, field).Text = "  ";
+
+        Assert.False(dlg.TryAccept());
+        Assert.Equal(reason, TestEnv.Get<Label>(dlg, "_error").Text);
+        Assert.NotEqual(DialogResult.OK, dlg.DialogResult);
+    }
+
+    [Fact]
+    public void ImportNormalisesTheWebMenuAndTheMainScreenShowsIt()
+    {
+        using var shop = new ShopPeer(path => path.StartsWith("menu/categories.php")
+            ? """
+              {"categories": [
+                {"category_external_id": 1, "name": "Pizza", "sort_order": 1},
+                {"id": 2, "name": " pizza ", "sort_order": 2},
+                {"category_id": 3, "name": "", "sort_order": 3},
+                {"id": 0, "name": "ohne Id"}]}
+              """
+            : """
+              {"products": [
+                {"product_external_id": 10, "category_external_id": 1, "code": "MAR", "name": "Margherita", "price": "CHF 15.50"},
+                {"id": 11, "category_id": 2, "code": "mar", "name": "Marinara", "price": "1'250.50", "pickup_price": 11, "extra_selection_mode": "cart"},
+                {"id": 12, "category_id": 9, "name": "Tiramisu", "price": 7, "show_extras_on_add": 1},
+                {"id": 13, "category_id": 3, "code": "WAS", "name": "Wasser", "price": 3, "extra_selection_mode": "none", "show_extras_on_add": true}]}
+              """);
+        using var form = SyncForm(shop);
+
+        var text = SyncMenu(form, s => s.ImportFromWebAsync(), true);
+
+        Assert.Equal("Web-Menue wurde in IxroNor importiert.\n3 Kategorien, 4 Produkte.", text);
+        Assert.Equal(["menu/categories.php", "menu/products.php?active=1"], shop.Requests.Select(r => r.Path));
+        Assert.All(shop.Requests, r => Assert.Equal("Bearer secret", r.Auth));
+        Assert.Equal([(1, "Pizza"), (3, "Kategorie 3"), (9, "Kategorie 9")],
+            TestEnv.Get<List<Category>>(form, "_categories").Select(c => (c.Id, c.Name)));
+        Assert.Equal([
+                (1, "MAR", "Margherita", 15.50m, 15.50m, "Keine"),
+                (1, "mar-11", "Marinara", 1250.50m, 11m, "Warenkorb"),
+                (3, "WAS", "Wasser", 3m, 3m, "Keine"),
+                (9, "WEB003", "Tiramisu", 7m, 7m, "Direkt")],
+            new MenuRepository(new PosDatabase(null)).GetProducts()
+                .Select(p => (p.CategoryId, p.Code, p.Name, p.PriceFor(OrderMode.Delivery), p.PriceFor(OrderMode.Abholung), p.ExtraSelectionMode)));
+    }
+
+    [Fact]
+    public void ExportSendsTheMenuItemByItemAndSyncSendsItAllAtOnce()
+    {
+        using var shop = new ShopPeer(_ => """{"ok": true}""");
+        using var form = SyncForm(shop);
+
+        Assert.Equal("IxroNor-Menue wurde zur Webseite exportiert.\n6 Kategorien, 27 Produkte.",
+            SyncMenu(form, s => s.ExportToWebAsync(), false));
+        Assert.Equal(6, shop.Requests.Count(r => r.Path == "menu/category-save.php"));
+        Assert.Equal(27, shop.Requests.Count(r => r.Path == "menu/product-save.php"));
+        Assert.Contains(shop.Requests, r => r.Body.Contains("\"code\":\"MAR\"") && r.Body.Contains("\"pickup_price\":14.5"));
+
+        shop.Requests.Clear();
+        Assert.Equal("Toplu Menue-Sync wurde gesendet.\n6 Kategorien, 27 Produkte.",
+            SyncMenu(form, s => s.SyncToWebAsync(), false));
+        var sync = Assert.Single(shop.Requests);
+        Assert.Equal("menu/sync.php", sync.Path);
+        Assert.Contains("\"name\":\"Dessert\"", sync.Body);
+    }
+
+    [Theory]
+    [InlineData("MenuSyncEnabled", "false", true, "Menue-Synchronisation ist in den Online-Einstellungen deaktiviert.")]
+    [InlineData("MenuSyncAllowImport", "false", true, "Web -> IxroNor Import ist deaktiviert.")]
+    [InlineData("MenuSyncAllowExport", "false", false, "IxroNor -> Web Export ist deaktiviert.")]
+    [InlineData("OnlineApiToken", " ", false, "Online API-URL oder Bearer Token fehlt.")]
+    [InlineData("OnlineApiToken", "wrong", true, "HTTP 401: {\"error\": \"Unauthorized\"}")]
+    [InlineData("OnlineApiToken", "refused", false, "Kategorie abgelehnt")]
+    public void SwitchesOffAndFailuresShowTheirReasonAndLeaveTheMenu(string key, string value, bool import, string reason)
+    {
+        using var shop = new ShopPeer(_ => """{"ok": false, "error": "Kategorie abgelehnt"}""");
+        using var form = SyncForm(shop, (key, value));
+
+        Assert.Equal(reason, SyncMenu(form, import ? s => s.ImportFromWebAsync() : s => s.ExportToWebAsync(), import));
+        Assert.Equal(6, TestEnv.Get<List<Category>>(form, "_categories").Count);
+        Assert.Equal("", new SettingsRepository(new PosDatabase(null)).Get("MenuSyncLastUtc", ""));
+        Assert.True(shop.Requests.Count <= 1);
+    }
+
+    /// <summary>A MainForm on a fresh database with menu sync switched on against the shop.</summary>
+    private static MainForm SyncForm(ShopPeer shop, params (string Key, string Value)[] changes)
+    {
+        var settings = new SettingsRepository(TestEnv.FreshDatabase());
+        foreach (var (key, value) in new[] { ("MenuSyncEnabled", "true"), ("MenuSyncAllowImport", "true"), ("MenuSyncAllowExport", "true"),
+                     ("OnlineApiUrl", shop.Url), ("OnlineApiToken", "secret") }.Concat(changes))
+            settings.Set(key, value);
+        return new MainForm();
+    }
+
+    /// <summary>
+    /// Runs MainForm's sync as its buttons do; the form's messages are pumped meanwhile, as the
+    /// sync comes back to the form's thread to show the menu.
+    /// </summary>
+    private static string SyncMenu(MainForm form, Func<MenuSyncService, Task<MenuSyncResult>> sync, bool import)
+    {
+        var task = (Task<string>)TestEnv.Call(form, "SyncMenuAsync", sync, import)!;
+        for (var until = DateTime.Now.AddSeconds(30); !task.IsCompleted && DateTime.Now < until; Thread.Sleep(5))
+            Application.DoEvents();
+        return task.Result;
+    }
+
+    /// <summary>
+    /// The web shop on loopback: a request gets reply(path), or HTTP 401 with the token "wrong";
+    /// each request is kept.
+    /// </summary>
+    private sealed class ShopPeer : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public List<(string Path, string Auth, string Body)> Requests { get; } = [];
+        public string Url { get; }
+
+        public ShopPeer(Func<string, string> reply)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/api/";
+            probe.Stop();
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var ctx = await _listener.GetContextAsync();
+                    var auth = ctx.Request.Headers["Authorization"] ?? "";
+                    var path = ctx.Request.Url.PathAndQuery.Substring("/api/".Length);
+                    lock (Requests) Requests.Add((path, auth, new StreamReader(ctx.Request.InputStream).ReadToEnd()));
+                    var text = auth == "Bearer wrong" ? """{"error": "Unauthorized"}""" : reply(path);
+                    ctx.Response.StatusCode = auth == "Bearer wrong" ? 401 : 200;
+                    var bytes = Encoding.UTF8.GetBytes(text);
+                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    ctx.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+}

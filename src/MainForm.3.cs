@@ -72,6 +72,7 @@ public partial class MainForm : Form
         {
             _nameBox.Text = "";
             _streetBox.Text = "";
+            _floorBox.Text = "";
             _zipBox.Text = "";
             _cityBox.Text = "";
             _currentCustomerId = null;

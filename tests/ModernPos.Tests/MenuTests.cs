@@ -188,13 +188,8 @@ public class MenuTests
     /// Runs MainForm's sync as its buttons do; the form's messages are pumped meanwhile, as the
     /// sync comes back to the form's thread to show the menu.
     /// </summary>
-    private static string SyncMenu(MainForm form, Func<MenuSyncService, Task<MenuSyncResult>> sync, bool import)
-    {
-        var task = (Task<string>)TestEnv.Call(form, "SyncMenuAsync", sync, import)!;
-        for (var until = DateTime.Now.AddSeconds(30); !task.IsCompleted && DateTime.Now < until; Thread.Sleep(5))
-            Application.DoEvents();
-        return task.Result;
-    }
+    private static string SyncMenu(MainForm form, Func<MenuSyncService, Task<MenuSyncResult>> sync, bool import) =>
+        TestEnv.Await(() => (Task<string>)TestEnv.Call(form, "SyncMenuAsync", sync, import)!);
 
     /// <summary>
     /// The web shop on loopback: a request gets reply(path), or HTTP 401 with the token "wrong";

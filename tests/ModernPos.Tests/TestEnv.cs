@@ -38,6 +38,39 @@ public static class TestEnv
     public static object? CallStatic(Type type, string method, params object?[] args) =>
         Find(type, t => t.GetMethod(method, Flags)).Invoke(null, args);
 
+    /// <summary>
+    /// Runs an async member of a form as on the program's UI thread: its continuations come back to
+    /// this thread, which pumps the form's messages meanwhile (Mono's WinForms context would send
+    /// them to whichever thread first made one). Fails after 30 s.
+    /// </summary>
+    public static T Await<T>(Func<Task<T>> start)
+    {
+        var previous = SynchronizationContext.Current;
+        var context = new PumpContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        try
+        {
+            var task = start();
+            for (var until = DateTime.Now.AddSeconds(30); !task.IsCompleted && DateTime.Now < until;)
+            {
+                while (context.Queue.TryTake(out var item, 5)) item.Callback(item.State);
+                Application.DoEvents();
+            }
+            Assert.True(task.IsCompleted, "timed out");
+            return task.Result;
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    private sealed class PumpContext : SynchronizationContext
+    {
+        public System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> Queue { get; } = new();
+        public override void Post(SendOrPostCallback d, object? state) => Queue.Add((d, state));
+    }
+
     private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
     private static TMember Find<TMember>(Type? type, Func<Type, TMember?> lookup) where TMember : class

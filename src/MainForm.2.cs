@@ -351,6 +351,7 @@ public partial class MainForm : Form
 
     void PlayOnlineSound()
     {
+        if (!OnlineSoundCatalog.DeviceAvailable) return;
         try
         {
             var file = OnlineSoundCatalog.Resolve(_settings.Get("OnlineSoundFile", OnlineSoundCatalog.DefaultFile));

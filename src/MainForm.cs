@@ -251,7 +251,7 @@ public partial class MainForm : Form
     private void StartOnlineIfEnabled()
     {
         // Passing count 0 and no summary resets the badge to its idle or hidden state.
-        if (!IsOnlineConfigured()) { OnOnlineUpdated(0, null); return; }
+        if (!IsOnlineConfigured()) { _online.Stop(); OnOnlineUpdated(0, null); return; }
         var url = _settings.Get("OnlineApiUrl", "").Trim();
         var token = _settings.Get("OnlineApiToken", "");
         // Poll interval in seconds, default 60; the decimal setting is truncated, so 1.9 becomes

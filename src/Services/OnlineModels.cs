@@ -26,7 +26,33 @@ public sealed class OnlineOrder
     public bool ChatClosed { get; set; }
     public DateTime? LastMessageAt { get; set; }
     public string LastMessage { get; set; } = "";
+    public List<OnlineOrderItem> Items { get; set; } = [];
     public string TypeLabel => OrderType.Equals("pickup", StringComparison.OrdinalIgnoreCase) ? "Abholung" : "Lieferung";
+}
+
+/// <summary>One line of an online order; Total is the line's amount (quantity times price).</summary>
+public sealed class OnlineOrderItem
+{
+    public int Quantity { get; set; }
+    public string Name { get; set; } = "";
+    public decimal Price { get; set; }
+    public decimal Total { get; set; }
+    public string Note { get; set; } = "";
+}
+
+/// <summary>An order's chat as the shop keeps it: Sender is "customer" or "shop".</summary>
+public sealed class OnlineChat
+{
+    public bool ChatClosed { get; set; }
+    public List<OnlineChatMessage> Messages { get; set; } = [];
+}
+
+public sealed class OnlineChatMessage
+{
+    public long Id { get; set; }
+    public string Sender { get; set; } = "";
+    public string Message { get; set; } = "";
+    public DateTime CreatedAt { get; set; }
 }
 
 /// <summary>A table reservation, as the reservation service reads it.</summary>

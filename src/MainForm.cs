@@ -395,6 +395,7 @@ public partial class MainForm : Form
             : $"{count} Online · {summary}";
         // Order summary and chat summary share one badge, separated by a bar.
         _onlineBadge.Text = string.IsNullOrWhiteSpace(_onlineChatSummary) ? text : text + "  |  " + _onlineChatSummary;
+        ApplyRoundedRegion(_onlineBadge, 14);
         EnsureOnlinePulse();
         StartOnlineSound();
     }

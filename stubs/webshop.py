@@ -66,7 +66,7 @@ def add_order(o, force=False):
         "order_type": order_type, "created_at": o.get("created_at", now().isoformat()),
         "customer_name": o.get("customer_name", "Online Kunde"), "customer_phone": o.get("customer_phone", "044 000 00 00"),
         "customer_email": o.get("customer_email", ""), "street": o.get("street", "Bahnhofstrasse 1" if order_type == "delivery" else ""),
-        "zip": o.get("zip", "8000"), "city": o.get("city", "Zürich"), "payment_method": o.get("payment_method", "Bar"),
+        "zip": o.get("zip", "8000" if order_type == "delivery" else ""), "city": o.get("city", "Zürich" if order_type == "delivery" else ""), "payment_method": o.get("payment_method", "Bar"),
         "requested_time": o.get("requested_time", "so schnell wie möglich"), "courier_name": "", "note": o.get("note", ""),
         "items": items, "subtotal": subtotal, "delivery_fee": fee, "discount_total": discount,
         "final_total": round(subtotal + fee - discount, 2), "chat_closed": False, "messages": [],

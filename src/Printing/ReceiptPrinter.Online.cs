@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using ModernPos.Services;
 
 namespace ModernPos.Printing;
@@ -23,14 +24,16 @@ public sealed partial class ReceiptPrinter
         // Text left, amount right; too long, they stay one space apart.
         string Row(string left, string right) =>
             left.Length + right.Length < width ? left.PadRight(width - right.Length) + right : left + " " + right;
+        // Free text wraps between words at the line width.
+        void Add(string text) => sb.Append(Regex.Replace(text.Trim(), $@"(.{{1,{width}}})(?:\s+|$)", "$1" + Environment.NewLine));
         sb.AppendLine(L10n.T("OnlineReceiptTitle"));
         sb.AppendLine($"#{(string.IsNullOrWhiteSpace(order.OrderNumber) ? order.Id.ToString() : order.OrderNumber)} · {order.TypeLabel}");
         sb.AppendLine(order.CreatedAt.ToString("dd.MM.yyyy HH:mm"));
         if (!string.IsNullOrWhiteSpace(order.RequestedTime)) sb.AppendLine($"{L10n.T("Time")}: {order.RequestedTime}");
         sb.AppendLine(rule);
         foreach (var line in new[] { order.CustomerName, order.CustomerPhone, order.Street, $"{order.Zip} {order.City}", order.PaymentMethod })
-            if (!string.IsNullOrWhiteSpace(line)) sb.AppendLine(line.Trim());
-        if (!string.IsNullOrWhiteSpace(order.Note)) sb.AppendLine($"{L10n.T("Note")}: {order.Note.Trim()}");
+            if (!string.IsNullOrWhiteSpace(line)) Add(line);
+        if (!string.IsNullOrWhiteSpace(order.Note)) Add($"{L10n.T("Note")}: {order.Note}");
         sb.AppendLine(rule);
         foreach (var item in order.Items)
         {
@@ -43,7 +46,7 @@ public sealed partial class ReceiptPrinter
         if (order.DiscountTotal != 0) sb.AppendLine(Row(L10n.T("Discount"), "-" + order.DiscountTotal.ToString("0.00")));
         sb.AppendLine(Row(L10n.T("TOTAL"), "CHF " + order.FinalTotal.ToString("0.00")));
         sb.AppendLine(rule);
-        sb.AppendLine(L10n.T("NotInvoice"));
+        Add(L10n.T("NotInvoice"));
         return sb.ToString();
     }
 }

@@ -254,15 +254,15 @@ public sealed class OnlineOrderTests : IDisposable
     }
 
     [Fact]
-    public void EndOfDayCallsReadOrdersOfAStatusAndSetThemDelivered()
+    public async Task EndOfDayCallsReadOrdersOfAStatusAndSetThemDelivered()
     {
         _orders = Order(1001, "on_delivery");
         var service = new OnlineOrderService();
         service.Start(_peer.Url, "tok", 600);
         service.Stop();
 
-        var orders = service.GetOrdersAsync("on_delivery").GetAwaiter().GetResult();
-        service.UpdateStatusAsync(1001, "delivered").GetAwaiter().GetResult();
+        var orders = await service.GetOrdersAsync("on_delivery");
+        await service.UpdateStatusAsync(1001, "delivered");
 
         Assert.Equal("Pizza Margherita", orders.Single().Items.Single().Name);
         Assert.True(_peer.Got("GET orders/list.php?status=on_delivery"));
@@ -272,7 +272,7 @@ public sealed class OnlineOrderTests : IDisposable
     [Theory]
     [InlineData(200, "{\"ok\":false,\"error\":\"Shop geschlossen\"}", "Shop geschlossen")]
     [InlineData(500, "Datenbankfehler", "HTTP 500: Datenbankfehler")]
-    public void FailuresReachTheBadgeAndTheAvailabilitySwitch(int status, string body, string error)
+    public async Task FailuresReachTheBadgeAndTheAvailabilitySwitch(int status, string body, string error)
     {
         _peer.Status = status;
         _peer.Respond = _ => body;
@@ -282,8 +282,8 @@ public sealed class OnlineOrderTests : IDisposable
         var changes = new List<string>();
         service.ConnectionChanged += (ok, info) => changes.Add($"{ok} {info}");
 
-        ShopPeer.Wait(service.PollAsync());
-        var thrown = Assert.Throws<InvalidOperationException>(() => service.UpdateAvailabilityAsync(false, true).GetAwaiter().GetResult());
+        await service.PollAsync();
+        var thrown = await Assert.ThrowsAsync<InvalidOperationException>(() => service.UpdateAvailabilityAsync(false, true));
 
         Assert.Equal([$"False {error}"], changes);
         Assert.Equal(error, thrown.Message);

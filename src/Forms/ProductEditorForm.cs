@@ -285,7 +285,7 @@ public sealed class ProductEditorForm : Form
     /// DataPropertyName must match a property of the row records. Grids are read-only with single
     /// full-row selection; edits go through the dialogs.
     /// </summary>
-    private static DataGridView MakeGrid() => new()
+    internal static DataGridView MakeGrid() => new()
     {
         Dock = DockStyle.Fill,
         AutoGenerateColumns = false,
@@ -811,7 +811,7 @@ public sealed class ProductEditorForm : Form
         }
     }
 
-    private static Button MakeButton(string text, Color bg, Color fg, int width)
+    internal static Button MakeButton(string text, Color bg, Color fg, int width)
     {
         var btn = new Button
         {

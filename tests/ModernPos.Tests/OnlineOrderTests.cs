@@ -56,14 +56,17 @@ internal sealed class ShopPeer : IDisposable
     public static void UseTestThread()
     {
         WindowsFormsSynchronizationContext.AutoInstall = false;
+        _before = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new Loop());
     }
 
     public static void Release()
     {
         WindowsFormsSynchronizationContext.AutoInstall = true;
-        SynchronizationContext.SetSynchronizationContext(null);
+        SynchronizationContext.SetSynchronizationContext(_before);
     }
+
+    private static SynchronizationContext? _before;
 
     /// <summary>Pumps the test thread's messages and awaits (the services' events and the forms run there) until done.</summary>
     public static void Until(Func<bool> done)
@@ -254,15 +257,15 @@ public sealed class OnlineOrderTests : IDisposable
     }
 
     [Fact]
-    public async Task EndOfDayCallsReadOrdersOfAStatusAndSetThemDelivered()
+    public void EndOfDayCallsReadOrdersOfAStatusAndSetThemDelivered()
     {
         _orders = Order(1001, "on_delivery");
         var service = new OnlineOrderService();
         service.Start(_peer.Url, "tok", 600);
         service.Stop();
 
-        var orders = await service.GetOrdersAsync("on_delivery");
-        await service.UpdateStatusAsync(1001, "delivered");
+        var orders = service.GetOrdersAsync("on_delivery").GetAwaiter().GetResult();
+        service.UpdateStatusAsync(1001, "delivered").GetAwaiter().GetResult();
 
         Assert.Equal("Pizza Margherita", orders.Single().Items.Single().Name);
         Assert.True(_peer.Got("GET orders/list.php?status=on_delivery"));
@@ -272,7 +275,7 @@ public sealed class OnlineOrderTests : IDisposable
     [Theory]
     [InlineData(200, "{\"ok\":false,\"error\":\"Shop geschlossen\"}", "Shop geschlossen")]
     [InlineData(500, "Datenbankfehler", "HTTP 500: Datenbankfehler")]
-    public async Task FailuresReachTheBadgeAndTheAvailabilitySwitch(int status, string body, string error)
+    public void FailuresReachTheBadgeAndTheAvailabilitySwitch(int status, string body, string error)
     {
         _peer.Status = status;
         _peer.Respond = _ => body;
@@ -282,8 +285,8 @@ public sealed class OnlineOrderTests : IDisposable
         var changes = new List<string>();
         service.ConnectionChanged += (ok, info) => changes.Add($"{ok} {info}");
 
-        await service.PollAsync();
-        var thrown = await Assert.ThrowsAsync<InvalidOperationException>(() => service.UpdateAvailabilityAsync(false, true));
+        ShopPeer.Wait(service.PollAsync());
+        var thrown = Assert.Throws<InvalidOperationException>(() => service.UpdateAvailabilityAsync(false, true).GetAwaiter().GetResult());
 
         Assert.Equal([$"False {error}"], changes);
         Assert.Equal(error, thrown.Message);

@@ -44,11 +44,8 @@ public sealed class OnlineOrderService : ShopPollingService
     public Task UpdateStatusAsync(long id, string status) =>
         Api.PostAsync("orders/status.php", new { order_id = id, status });
 
-    public async Task<OnlineAvailability?> GetAvailabilityAsync()
-    {
-        var root = await Api.GetAsync("availability.php").ConfigureAwait(false);
-        return root.Deserialize<OnlineAvailability>(ShopApi.Json);
-    }
+    public async Task<OnlineAvailability?> GetAvailabilityAsync() =>
+        (await Api.GetAsync("availability.php").ConfigureAwait(false)).Deserialize<OnlineAvailability>(ShopApi.Json);
 
     public Task UpdateAvailabilityAsync(bool pickupEnabled, bool deliveryEnabled) =>
         Api.PostAsync("availability.php", new { pickup_enabled = pickupEnabled, delivery_enabled = deliveryEnabled });
@@ -60,7 +57,6 @@ public sealed class OnlineOrderService : ShopPollingService
     /// <summary>Sends a reply to the customer; closeChat closes the chat after it.</summary>
     public Task SendMessageAsync(long orderId, string message, bool closeChat = false) =>
         Api.PostAsync("orders/message-send.php", new { order_id = orderId, message, close_chat = closeChat });
-
 }
 
 public sealed record OnlineAvailability(bool PickupEnabled, bool DeliveryEnabled);

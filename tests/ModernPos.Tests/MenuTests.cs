@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using ModernPos.Data;
 using ModernPos.Forms;
 using ModernPos.Models;
@@ -103,7 +100,8 @@ public class MenuTests
     [Fact]
     public void ImportNormalisesTheWebMenuAndTheMainScreenShowsIt()
     {
-        using var shop = new ShopPeer(path => path.StartsWith("menu/categories.php")
+        using var shop = new ShopPeer();
+        shop.Respond = request => request.StartsWith("GET menu/categories.php")
             ? """
               {"categories": [
                 {"category_external_id": 1, "name": "Pizza", "sort_order": 1},
@@ -117,14 +115,13 @@ public class MenuTests
                 {"id": 11, "category_id": 2, "code": "mar", "name": "Marinara", "price": "1'250.50", "pickup_price": 11, "extra_selection_mode": "cart"},
                 {"id": 12, "category_id": 9, "name": "Tiramisu", "price": 7, "show_extras_on_add": 1},
                 {"id": 13, "category_id": 3, "code": "WAS", "name": "Wasser", "price": 3, "extra_selection_mode": "none", "show_extras_on_add": true}]}
-              """);
+              """;
         using var form = SyncForm(shop);
 
         var text = SyncMenu(form, s => s.ImportFromWebAsync(), true);
 
         Assert.Equal("Web-Menue wurde in IxroNor importiert.\n3 Kategorien, 4 Produkte.", text);
-        Assert.Equal(["menu/categories.php", "menu/products.php?active=1"], shop.Requests.Select(r => r.Path));
-        Assert.All(shop.Requests, r => Assert.Equal("Bearer secret", r.Auth));
+        Assert.Equal(["GET menu/categories.php  Bearer secret", "GET menu/products.php?active=1  Bearer secret"], shop.Requests);
         Assert.Equal([(1, "Pizza"), (3, "Kategorie 3"), (9, "Kategorie 9")],
             TestEnv.Get<List<Category>>(form, "_categories").Select(c => (c.Id, c.Name)));
         Assert.Equal([
@@ -139,21 +136,21 @@ public class MenuTests
     [Fact]
     public void ExportSendsTheMenuItemByItemAndSyncSendsItAllAtOnce()
     {
-        using var shop = new ShopPeer(_ => """{"ok": true}""");
+        using var shop = new ShopPeer();
         using var form = SyncForm(shop);
 
         Assert.Equal("IxroNor-Menue wurde zur Webseite exportiert.\n6 Kategorien, 27 Produkte.",
             SyncMenu(form, s => s.ExportToWebAsync(), false));
-        Assert.Equal(6, shop.Requests.Count(r => r.Path == "menu/category-save.php"));
-        Assert.Equal(27, shop.Requests.Count(r => r.Path == "menu/product-save.php"));
-        Assert.Contains(shop.Requests, r => r.Body.Contains("\"code\":\"MAR\"") && r.Body.Contains("\"pickup_price\":14.5"));
+        Assert.Equal(6, shop.Requests.Count(r => r.StartsWith("POST menu/category-save.php ")));
+        Assert.Equal(27, shop.Requests.Count(r => r.StartsWith("POST menu/product-save.php ")));
+        Assert.Contains(shop.Requests, r => r.Contains("\"code\":\"MAR\"") && r.Contains("\"pickup_price\":14.5"));
 
         shop.Requests.Clear();
         Assert.Equal("Toplu Menue-Sync wurde gesendet.\n6 Kategorien, 27 Produkte.",
             SyncMenu(form, s => s.SyncToWebAsync(), false));
         var sync = Assert.Single(shop.Requests);
-        Assert.Equal("menu/sync.php", sync.Path);
-        Assert.Contains("\"name\":\"Dessert\"", sync.Body);
+        Assert.StartsWith("POST menu/sync.php ", sync);
+        Assert.Contains("\"name\":\"Dessert\"", sync);
     }
 
     [Theory]
@@ -165,7 +162,8 @@ public class MenuTests
     [InlineData("OnlineApiToken", "refused", false, "Kategorie abgelehnt")]
     public void SwitchesOffAndFailuresShowTheirReasonAndLeaveTheMenu(string key, string value, bool import, string reason)
     {
-        using var shop = new ShopPeer(_ => """{"ok": false, "error": "Kategorie abgelehnt"}""");
+        using var shop = new ShopPeer { Status = value == "wrong" ? 401 : 200 };
+        shop.Respond = _ => value == "wrong" ? """{"error": "Unauthorized"}""" : """{"ok": false, "error": "Kategorie abgelehnt"}""";
         using var form = SyncForm(shop, (key, value));
 
         Assert.Equal(reason, SyncMenu(form, import ? s => s.ImportFromWebAsync() : s => s.ExportToWebAsync(), import));
@@ -190,42 +188,4 @@ public class MenuTests
     /// </summary>
     private static string SyncMenu(MainForm form, Func<MenuSyncService, Task<MenuSyncResult>> sync, bool import) =>
         TestEnv.Await(() => (Task<string>)TestEnv.Call(form, "SyncMenuAsync", sync, import)!);
-
-    /// <summary>
-    /// The web shop on loopback: a request gets reply(path), or HTTP 401 with the token "wrong";
-    /// each request is kept.
-    /// </summary>
-    private sealed class ShopPeer : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        public List<(string Path, string Auth, string Body)> Requests { get; } = [];
-        public string Url { get; }
-
-        public ShopPeer(Func<string, string> reply)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/api/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var ctx = await _listener.GetContextAsync();
-                    var auth = ctx.Request.Headers["Authorization"] ?? "";
-                    var path = ctx.Request.Url.PathAndQuery.Substring("/api/".Length);
-                    lock (Requests) Requests.Add((path, auth, new StreamReader(ctx.Request.InputStream).ReadToEnd()));
-                    var text = auth == "Bearer wrong" ? """{"error": "Unauthorized"}""" : reply(path);
-                    ctx.Response.StatusCode = auth == "Bearer wrong" ? 401 : 200;
-                    var bytes = Encoding.UTF8.GetBytes(text);
-                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    ctx.Response.Close();
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
-    }
 }

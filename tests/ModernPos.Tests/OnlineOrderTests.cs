@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -48,52 +47,6 @@ internal sealed class ShopPeer : IDisposable
     public bool Got(string text) { lock (Requests) return Requests.Any(r => r.Contains(text)); }
 
     public void Dispose() => _listener.Close();
-
-    /// <summary>
-    /// Makes the test thread the UI thread of the awaits: Mono's WinForms context posts to the
-    /// thread that made the first one, which need not be this test's, so forms get this one.
-    /// </summary>
-    public static void UseTestThread()
-    {
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        _before = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new Loop());
-    }
-
-    public static void Release()
-    {
-        WindowsFormsSynchronizationContext.AutoInstall = true;
-        SynchronizationContext.SetSynchronizationContext(_before);
-    }
-
-    private static SynchronizationContext? _before;
-
-    /// <summary>Pumps the test thread's messages and awaits (the services' events and the forms run there) until done.</summary>
-    public static void Until(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(clock.ElapsedMilliseconds < 15000, "timed out");
-            Application.DoEvents();
-            (SynchronizationContext.Current as Loop)?.RunPending();
-            Thread.Sleep(5);
-        }
-    }
-
-    private sealed class Loop : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-        public void RunPending() { while (_queue.TryDequeue(out var work)) work.Item1(work.Item2); }
-    }
-
-    /// <summary>Waits for a Task the program returns (from reflection) and rethrows its fault.</summary>
-    public static void Wait(object? task)
-    {
-        Until(() => ((Task)task!).IsCompleted);
-        ((Task)task!).GetAwaiter().GetResult();
-    }
 }
 
 public sealed class OnlineOrderTests : IDisposable
@@ -125,7 +78,7 @@ public sealed class OnlineOrderTests : IDisposable
     {
         _orders = orders;
         _db = TestEnv.FreshDatabase();
-        ShopPeer.UseTestThread();
+        TestEnv.UseTestThread();
         var settings = new SettingsRepository(_db);
         settings.Set("OnlineEnabled", "true");
         settings.Set("OnlineApiUrl", _peer.Url);
@@ -133,20 +86,20 @@ public sealed class OnlineOrderTests : IDisposable
         settings.Set("OnlinePollSec", "600");
         _form = new MainForm();
         _ = _form.Handle;
-        ShopPeer.Until(() => TestEnv.Get<bool>(_form, "_onlinePendingSnapshotReady"));
+        TestEnv.Until(() => TestEnv.Get<bool>(_form, "_onlinePendingSnapshotReady"));
         return _form;
     }
 
     private void Poll(string orders)
     {
         _orders = orders;
-        ShopPeer.Wait(TestEnv.Get<OnlineOrderService>(_form!, "_online").PollAsync());
+        TestEnv.Wait(TestEnv.Get<OnlineOrderService>(_form!, "_online").PollAsync());
     }
 
     private OnlineOrdersForm OpenWindow(long id)
     {
         TestEnv.Call(_form!, "OpenOnlineOrders", (long?)id);
-        ShopPeer.Until(() => OnlineOrdersForm.ActiveChatOrderId == id && TestEnv.Get<TextBox>(OpenWindowOf(_form!), "_chat").Text.Contains("Bitte klingeln"));
+        TestEnv.Until(() => OnlineOrdersForm.ActiveChatOrderId == id && TestEnv.Get<TextBox>(OpenWindowOf(_form!), "_chat").Text.Contains("Bitte klingeln"));
         return OpenWindowOf(_form!);
     }
 
@@ -160,7 +113,7 @@ public sealed class OnlineOrderTests : IDisposable
             foreach (var owned in _form.OwnedForms) owned.Close();
             _form.Dispose();
         }
-        ShopPeer.Release();
+        TestEnv.Release();
         _peer.Dispose();
     }
 
@@ -226,16 +179,16 @@ public sealed class OnlineOrderTests : IDisposable
         Assert.Contains("CHF 41.00", details);
         Assert.Contains(L10n.T("NotInvoice"), details);
 
-        ShopPeer.Wait(TestEnv.Call(window, "SetStatusAsync", "accepted"));
+        TestEnv.Wait(TestEnv.Call(window, "SetStatusAsync", "accepted"));
         Assert.True(_peer.Got("POST orders/status.php {\"order_id\":1001,\"status\":\"accepted\"}"));
         Assert.Equal(L10n.T("AcceptedOk"), TestEnv.Get<Label>(window, "_statusLine").Text);
 
         TestEnv.Get<TextBox>(window, "_reply").Text = "Kommt in 20 Minuten";
-        ShopPeer.Wait(TestEnv.Call(window, "SendReplyAsync"));
+        TestEnv.Wait(TestEnv.Call(window, "SendReplyAsync"));
         Assert.True(_peer.Got("\"order_id\":1001,\"message\":\"Kommt in 20 Minuten\",\"close_chat\":false"));
 
         _chatClosed = true;
-        ShopPeer.Wait(TestEnv.Call(window, "SetStatusAsync", "cancelled"));
+        TestEnv.Wait(TestEnv.Call(window, "SetStatusAsync", "cancelled"));
         Assert.True(_peer.Got("POST orders/status.php {\"order_id\":1001,\"status\":\"cancelled\"}"));
         Assert.True(_peer.Got($"\"message\":\"{L10n.T("ClosedChatMessage")}\",\"close_chat\":true"));
         Assert.Equal(L10n.T("RejectedOk"), TestEnv.Get<Label>(window, "_statusLine").Text);
@@ -248,10 +201,10 @@ public sealed class OnlineOrderTests : IDisposable
     {
         var form = StartForm("");
         var pickup = TestEnv.Get<CheckBox>(form, "_onlinePickupCheck");
-        ShopPeer.Until(() => pickup.Enabled);
+        TestEnv.Until(() => pickup.Enabled);
         Assert.Equal("Offline Abholung", pickup.Text);
 
-        ShopPeer.Wait(TestEnv.Call(form, "ToggleOnlineAvailabilityAsync", true));
+        TestEnv.Wait(TestEnv.Call(form, "ToggleOnlineAvailabilityAsync", true));
         Assert.True(_peer.Got("POST availability.php {\"pickup_enabled\":true,\"delivery_enabled\":true}"));
         Assert.Equal("Online Abholung", pickup.Text);
     }
@@ -285,7 +238,7 @@ public sealed class OnlineOrderTests : IDisposable
         var changes = new List<string>();
         service.ConnectionChanged += (ok, info) => changes.Add($"{ok} {info}");
 
-        ShopPeer.Wait(service.PollAsync());
+        TestEnv.Wait(service.PollAsync());
         var thrown = Assert.Throws<InvalidOperationException>(() => service.UpdateAvailabilityAsync(false, true).GetAwaiter().GetResult());
 
         Assert.Equal([$"False {error}"], changes);

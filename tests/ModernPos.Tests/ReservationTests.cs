@@ -28,7 +28,7 @@ public sealed class ReservationTests : IDisposable
     {
         _reservations = reservations;
         _db = TestEnv.FreshDatabase();
-        ShopPeer.UseTestThread();
+        TestEnv.UseTestThread();
         var settings = new SettingsRepository(_db);
         settings.Set("ReservationEnabled", "true");
         settings.Set("ReservationApiUrl", _peer.Url);
@@ -36,7 +36,7 @@ public sealed class ReservationTests : IDisposable
         settings.Set("ReservationPollSec", "600");
         _form = new MainForm();
         _ = _form.Handle;
-        ShopPeer.Until(() => TestEnv.Get<bool>(_form, "_reservationPendingSnapshotReady"));
+        TestEnv.Until(() => TestEnv.Get<bool>(_form, "_reservationPendingSnapshotReady"));
         return _form;
     }
 
@@ -44,7 +44,7 @@ public sealed class ReservationTests : IDisposable
     {
         TestEnv.Call(_form!, "OpenReservations");
         var window = TestEnv.Get<ReservationsForm>(_form!, "_reservationsForm");
-        ShopPeer.Until(() => TestEnv.Get<DataGridView>(window, "_grid").RowCount > 0);
+        TestEnv.Until(() => TestEnv.Get<DataGridView>(window, "_grid").RowCount > 0);
         return window;
     }
 
@@ -56,7 +56,7 @@ public sealed class ReservationTests : IDisposable
             foreach (var owned in _form.OwnedForms) owned.Close();
             _form.Dispose();
         }
-        ShopPeer.Release();
+        TestEnv.Release();
         _peer.Dispose();
     }
 
@@ -67,7 +67,7 @@ public sealed class ReservationTests : IDisposable
 
         Assert.True(_peer.Got("GET reservations/list.php  Bearer rtok"));
         Assert.Equal("Muster 501", new ReservationRepository(_db).GetBetween(new DateTime(2025, 5, 2), new DateTime(2025, 5, 3)).Single().Kunde);
-        ShopPeer.Until(() => TestEnv.Get<Label>(form, "_reservationBadge").Text.StartsWith("Reservierung API OK · "));
+        TestEnv.Until(() => TestEnv.Get<Label>(form, "_reservationBadge").Text.StartsWith("Reservierung API OK · "));
     }
 
     [Fact]
@@ -78,11 +78,11 @@ public sealed class ReservationTests : IDisposable
         Assert.True(ReservationsForm.IsOpen);
 
         _reservations = Reservation(501, "pending") + "," + Reservation(502, "pending");
-        ShopPeer.Wait(TestEnv.Get<ReservationService>(form, "_reservations").PollAsync());
+        TestEnv.Wait(TestEnv.Get<ReservationService>(form, "_reservations").PollAsync());
 
         Assert.Contains(502L, TestEnv.Get<HashSet<long>>(form, "_knownReservationPendingIds"));
         Assert.StartsWith("2 Reservierung · 2025-05-02 19:30 · Muster 50", TestEnv.Get<Label>(form, "_reservationBadge").Text);
-        ShopPeer.Until(() => TestEnv.Get<DataGridView>(window, "_grid").RowCount == 2);
+        TestEnv.Until(() => TestEnv.Get<DataGridView>(window, "_grid").RowCount == 2);
         window.Close();
         Assert.False(ReservationsForm.IsOpen);
     }
@@ -96,7 +96,7 @@ public sealed class ReservationTests : IDisposable
         var window = OpenWindow();
         var reservation = (Reservation)TestEnv.Get<DataGridView>(window, "_grid").Rows[0].DataBoundItem;
 
-        ShopPeer.Wait(TestEnv.Call(window, "SetStatusAsync", reservation, status));
+        TestEnv.Wait(TestEnv.Call(window, "SetStatusAsync", reservation, status));
 
         Assert.True(_peer.Got($"POST reservations/status.php {{\"reservation_id\":501,\"status\":\"{status}\"}}"));
         Assert.Equal(customer ? "Muster 501" : null, new CustomerRepository(_db).FindByPhone("079 555 501")?.Name);
@@ -107,10 +107,10 @@ public sealed class ReservationTests : IDisposable
     {
         var form = StartForm("");
         var check = TestEnv.Get<CheckBox>(form, "_reservationActiveCheck");
-        ShopPeer.Until(() => check.Enabled);
+        TestEnv.Until(() => check.Enabled);
         Assert.Equal("Reservierung aus", check.Text);
 
-        ShopPeer.Wait(TestEnv.Call(form, "ToggleReservationAvailabilityAsync"));
+        TestEnv.Wait(TestEnv.Call(form, "ToggleReservationAvailabilityAsync"));
         Assert.True(_peer.Got("POST reservations/availability.php {\"enabled\":true}"));
         Assert.Equal("Reservierung aktiv", check.Text);
     }

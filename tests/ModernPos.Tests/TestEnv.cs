@@ -39,36 +39,63 @@ public static class TestEnv
         Find(type, t => t.GetMethod(method, Flags)).Invoke(null, args);
 
     /// <summary>
-    /// Runs an async member of a form as on the program's UI thread: its continuations come back to
-    /// this thread, which pumps the form's messages meanwhile (Mono's WinForms context would send
-    /// them to whichever thread first made one). Fails after 30 s.
+    /// Makes the test thread the UI thread of the awaits, as in the program: Mono's WinForms context
+    /// posts to the thread that made the first one, which need not be this test's. Until pumps it.
     /// </summary>
+    public static void UseTestThread()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        _before = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new Loop());
+    }
+
+    public static void Release()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = true;
+        SynchronizationContext.SetSynchronizationContext(_before);
+    }
+
+    private static SynchronizationContext? _before;
+
+    /// <summary>Pumps the test thread's messages and awaits until done; fails after 30 s.</summary>
+    public static void Until(Func<bool> done)
+    {
+        for (var until = DateTime.Now.AddSeconds(30); !done(); Thread.Sleep(5))
+        {
+            Assert.True(DateTime.Now < until, "timed out");
+            Application.DoEvents();
+            (SynchronizationContext.Current as Loop)?.RunPending();
+        }
+    }
+
+    /// <summary>Waits for a Task the program returns (from reflection) and rethrows its fault.</summary>
+    public static void Wait(object? task)
+    {
+        Until(() => ((Task)task!).IsCompleted);
+        ((Task)task!).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Runs an async member of a form on the test thread as its UI thread, for its result.</summary>
     public static T Await<T>(Func<Task<T>> start)
     {
-        var previous = SynchronizationContext.Current;
-        var context = new PumpContext();
-        SynchronizationContext.SetSynchronizationContext(context);
+        UseTestThread();
         try
         {
             var task = start();
-            for (var until = DateTime.Now.AddSeconds(30); !task.IsCompleted && DateTime.Now < until;)
-            {
-                while (context.Queue.TryTake(out var item, 5)) item.Callback(item.State);
-                Application.DoEvents();
-            }
-            Assert.True(task.IsCompleted, "timed out");
+            Wait(task);
             return task.Result;
         }
         finally
         {
-            SynchronizationContext.SetSynchronizationContext(previous);
+            Release();
         }
     }
 
-    private sealed class PumpContext : SynchronizationContext
+    private sealed class Loop : SynchronizationContext
     {
-        public System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> Queue { get; } = new();
-        public override void Post(SendOrPostCallback d, object? state) => Queue.Add((d, state));
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _queue = new();
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
+        public void RunPending() { while (_queue.TryDequeue(out var work)) work.Item1(work.Item2); }
     }
 
     private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;

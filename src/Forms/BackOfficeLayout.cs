@@ -14,26 +14,11 @@ internal static class BackOfficeLayout
     /// </summary>
     public static void Build(Form form, string title, Size size, (Control Control, int Height)[] rows, params (string Text, Color Back, Action Click)[] buttons)
     {
-        form.Text = title;
-        form.StartPosition = FormStartPosition.CenterParent;
-        form.ShowInTaskbar = false;
-        FormChrome.ApplyDialogButtons(form, true);
-        form.ClientSize = size;
-        form.BackColor = Theme.CenterBg;
-        form.Font = new Font(Theme.FontFamily, 10f);
+        FormChrome.ApplyDialog(form, title, size);
 
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = rows.Length + 2, ColumnCount = 1, BackColor = Theme.CenterBg, Margin = new Padding(0), Padding = new Padding(0) };
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 56));
-        root.Controls.Add(new Label
-        {
-            Text = title,
-            Dock = DockStyle.Fill,
-            BackColor = Theme.HeaderBg,
-            ForeColor = Color.White,
-            Font = new Font(Theme.FontFamily, 16f, FontStyle.Bold),
-            TextAlign = ContentAlignment.MiddleLeft,
-            Padding = new Padding(20, 0, 0, 0)
-        }, 0, 0);
+        root.Controls.Add(FormChrome.DialogTitle(title), 0, 0);
         foreach (var (control, height) in rows)
         {
             root.RowStyles.Add(height > 0 ? new RowStyle(SizeType.Absolute, height) : new RowStyle(SizeType.Percent, 100));

@@ -15,4 +15,31 @@ public static class FormChrome
         form.MinimizeBox = false;
         form.MaximizeBox = resizable;
     }
+
+    /// <summary>
+    /// The frame of the program's resizable dialogs: title, centred on the owner, no taskbar entry,
+    /// the given client size and the light content colours.
+    /// </summary>
+    public static void ApplyDialog(Form form, string title, Size size)
+    {
+        form.Text = title;
+        form.StartPosition = FormStartPosition.CenterParent;
+        form.ShowInTaskbar = false;
+        ApplyDialogButtons(form, true);
+        form.ClientSize = size;
+        form.BackColor = Theme.CenterBg;
+        form.Font = new Font(Theme.FontFamily, 10f);
+    }
+
+    /// <summary>The dark title bar at the top of a dialog, as the customer list has it.</summary>
+    public static Label DialogTitle(string text) => new()
+    {
+        Text = text,
+        Dock = DockStyle.Fill,
+        BackColor = Theme.HeaderBg,
+        ForeColor = Color.White,
+        Font = new Font(Theme.FontFamily, 16f, FontStyle.Bold),
+        TextAlign = ContentAlignment.MiddleLeft,
+        Padding = new Padding(20, 0, 0, 0)
+    };
 }

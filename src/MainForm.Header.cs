@@ -23,9 +23,9 @@ public partial class MainForm : Form
             Margin = new Padding(0),
             Padding = new Padding(14, 8, 14, 8)
         };
+        header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 270f));
+        header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170f));
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
-        header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190f));
-        header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 400f));
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
 
         // Call monitor: title with LED, then one line per call source.
@@ -51,21 +51,17 @@ public partial class MainForm : Form
         _modeSelector = new SegmentedControl(L10n.T("Lieferung"), L10n.T("Abholung"), L10n.T("Restaurant"))
         {
             Location = new Point(0, 4),
-            Size = new Size(380, 44)
+            Size = new Size(310, 44)
         };
         mode.Controls.Add(_modeSelector);
         mode.Controls.Add(HeaderLabel(new AppLicenseManager(_settings).Check().Message, 2, 60, 9f, FontStyle.Bold, Theme.PrimaryPale));
         header.Controls.Add(mode, 2, 0);
 
-        // Badges and checks flow from the right; the banner covers them while a call is announced.
+        // Badges above, checks below, both from the right; the banner covers them while a call is
+        // announced.
         var right = new Panel { Dock = DockStyle.Fill, BackColor = Theme.HeaderBg };
-        var badges = new FlowLayoutPanel
-        {
-            Dock = DockStyle.Fill,
-            FlowDirection = FlowDirection.RightToLeft,
-            WrapContents = true,
-            BackColor = Theme.HeaderBg
-        };
+        var badges = RightFlow(DockStyle.Top);
+        var checks = RightFlow(DockStyle.Fill);
         _onlineBadge = BadgeLabel();
         _onlineBadge.Click += (_, _) => { if (IsOnlineConfigured()) OpenOnlineOrders(); };
         _onlinePickupCheck = AvailabilityCheck();
@@ -78,7 +74,8 @@ public partial class MainForm : Form
         _reservationBadge.Click += (_, _) => { if (IsReservationConfigured()) OpenReservations(); };
         _reservationActiveCheck = AvailabilityCheck();
         _reservationActiveCheck.Click += (_, _) => _ = ToggleReservationAvailabilityAsync();
-        badges.Controls.AddRange([_onlineBadge, _onlineDeliveryCheck, _onlinePickupCheck, _reservationBadge, _reservationActiveCheck]);
+        badges.Controls.AddRange([_onlineBadge, _reservationBadge]);
+        checks.Controls.AddRange([_onlineDeliveryCheck, _onlinePickupCheck, _reservationActiveCheck]);
         SetOnlineAvailabilityButtonsEnabled(false);
         SetReservationAvailabilityButtonEnabled(false);
 
@@ -95,6 +92,7 @@ public partial class MainForm : Form
         _callBanner.Click += (_, _) => UseCallBannerEntry();
         _callBannerText.Click += (_, _) => UseCallBannerEntry();
         _callBanner.Controls.Add(_callBannerText);
+        right.Controls.Add(checks);
         right.Controls.Add(badges);
         right.Controls.Add(_callBanner);
         header.Controls.Add(right, 3, 0);
@@ -111,12 +109,21 @@ public partial class MainForm : Form
         Font = new Font(style == FontStyle.Bold ? Theme.FontFamilyBold : Theme.FontFamily, size, style)
     };
 
+    private static FlowLayoutPanel RightFlow(DockStyle dock) => new()
+    {
+        Dock = dock,
+        Height = 44,
+        FlowDirection = FlowDirection.RightToLeft,
+        WrapContents = false,
+        BackColor = Theme.HeaderBg
+    };
+
     private static Label BadgeLabel() => new()
     {
         AutoSize = true,
         Visible = false,
         Margin = new Padding(6, 6, 0, 0),
-        Padding = new Padding(12, 8, 12, 8),
+        Padding = new Padding(8, 8, 8, 8),
         BackColor = Color.FromArgb(34, 46, 68),
         ForeColor = Color.White,
         Font = new Font(Theme.FontFamilyBold, 9.5f, FontStyle.Bold),
@@ -132,7 +139,7 @@ public partial class MainForm : Form
             FlatStyle = FlatStyle.Flat,
             AutoSize = true,
             Margin = new Padding(6, 6, 0, 0),
-            Padding = new Padding(8, 4, 8, 4),
+            Padding = new Padding(4, 2, 4, 2),
             Font = new Font(Theme.FontFamilyBold, 9f, FontStyle.Bold),
             Cursor = Cursors.Hand
         };

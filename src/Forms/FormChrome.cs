@@ -42,4 +42,17 @@ public static class FormChrome
         TextAlign = ContentAlignment.MiddleLeft,
         Padding = new Padding(20, 0, 0, 0)
     };
+
+    /// <summary>Aktualisieren and Schliessen at the right of a dialog's button bar.</summary>
+    public static void AddRefreshAndClose(Control bar, Form form, Action refresh)
+    {
+        var close = ProductEditorForm.MakeButton(L10n.T("Close"), Color.FromArgb(226, 232, 240), Theme.TextBody, 110);
+        close.Dock = DockStyle.Right;
+        close.Click += (_, _) => form.Close();
+        var reload = ProductEditorForm.MakeButton(L10n.T("Refresh"), Color.FromArgb(226, 232, 240), Theme.TextBody, 130);
+        reload.Dock = DockStyle.Right;
+        reload.Click += (_, _) => refresh();
+        bar.Controls.Add(reload);
+        bar.Controls.Add(close);
+    }
 }

@@ -22,6 +22,8 @@ with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "openplz_loca
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive, as the program's shared HttpClient expects; every reply sends its Content-Length
+
     def do_GET(self):
         url = urlsplit(self.path)
         if url.path.rstrip("/").lower() != "/ch/localities":

@@ -211,6 +211,8 @@ def admin(method, path, body):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive, as the program's shared HttpClient expects; every reply sends its Content-Length
+
     def do_GET(self):
         self.handle_any("GET")
 

@@ -160,7 +160,7 @@ public sealed class CustomerListForm : Form
                 (c.Street ?? "").ToLowerInvariant().Contains(q) ||
                 (c.Floor ?? "").ToLowerInvariant().Contains(q) ||
                 (c.City ?? "").ToLowerInvariant().Contains(q) ||
-                (c.Phone ?? "").Replace(" ", "").Contains(q)).ToList();
+                (c.Phone ?? "").Replace(" ", "").Contains(q.Replace(" ", ""))).ToList();
         _grid.DataSource = view;
     }
 

@@ -38,15 +38,16 @@ public sealed partial class ReceiptPrinter
             {
                 return;
             }
+            string indent = prefix.Substring(0, prefix.Length - prefix.TrimStart().Length);
             string line = "";
-            foreach (string word in (prefix + text.Trim()).Split(' '))
+            foreach (string word in (prefix.TrimStart() + text.Trim()).Split(' '))
             {
                 if (line.Length > 0 && line.Length + 1 + word.Length > width)
                 {
                     sb.AppendLine(line);
                     line = "";
                 }
-                line = line.Length == 0 ? word : line + " " + word;
+                line = line.Length == 0 ? indent + word : line + " " + word;
             }
             sb.AppendLine(line);
         }

@@ -101,6 +101,17 @@ public class CustomerTillTests
     }
 
     [Fact]
+    public void ThePhoneAsTheListShowsItFindsTheCustomer()
+    {
+        SaveMuster(TestEnv.FreshDatabase());
+        using var form = new MainForm();
+        using var list = (CustomerListForm)TestEnv.Call(form, "CreateCustomerList")!;
+        list.Show();
+        TestEnv.Get<TextBox>(list, "_filter").Text = "079 123";
+        Assert.Equal(["Muster"], TestEnv.Get<DataGridView>(list, "_grid").Rows.Cast<DataGridViewRow>().Select(r => ((Customer)r.DataBoundItem).Name));
+    }
+
+    [Fact]
     public void StreetOfADeliveryAreaFillsZipAndCityAndAnotherZipAsksOpenPlz()
     {
         var db = TestEnv.FreshDatabase();

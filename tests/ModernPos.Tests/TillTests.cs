@@ -211,9 +211,11 @@ public class TillTests
         settings.Set("CompanyName", company);
         using var form = new MainForm();
         Add(form, "MAR");
+        TestEnv.Get<TextBox>(form, "_lineNoteBox").Text = "extra scharf";
         AddExtra(form, "EXC");
         Add(form, "COL", 2);
         Discount(form, DiscountKind.Amount, 2);
+        TestEnv.Get<TextBox>(form, "_orderNoteBox").Text = "Bitte klingeln";
         var started = DateTime.Now.AddSeconds(-2);
 
         Assert.Equal("", Book(form, paid, receipt: paid));
@@ -230,6 +232,9 @@ public class TillTests
         Assert.Contains("TOTAL CHF 28.50", lines);
         Assert.Equal(paid, lines.Any(l => l.StartsWith("MWST")));
         Assert.Contains(last, string.Join(" ", lines));
+        var notes = text.Split('\n').Where(l => l.Contains("Notiz:")).ToList();
+        Assert.Equal(2, notes.Count);
+        Assert.True(notes[0].IndexOf("Notiz: extra scharf") > notes[1].IndexOf("Notiz: Bitte klingeln"), string.Join("\n", notes));
     }
 
     /// <summary>The text of the newest PDF the PDF printer wrote since started that holds marker.</summary>

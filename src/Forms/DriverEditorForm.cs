@@ -47,7 +47,8 @@ public sealed class DriverEditorForm : Form
 
     public void Rename(Driver driver, string name)
     {
-        if (string.IsNullOrWhiteSpace(name)) return;
+        // A name another driver has is refused, as Neu ignores it (the names are unique).
+        if (string.IsNullOrWhiteSpace(name) || Drivers.Any(d => d.Id != driver.Id && d.Name == name.Trim())) return;
         driver.Name = name.Trim();
         _repo.Update(driver);
         Reload(true);

@@ -26,6 +26,18 @@ public class BackOfficeTests
     }
 
     [Fact]
+    public void RenamingADriverToAnotherDriversNameIsRefused()
+    {
+        TestEnv.FreshDatabase();
+        using var form = new MainForm();
+        using var editor = (DriverEditorForm)TestEnv.Call(form, "CreateDriverEditor")!;
+
+        editor.Rename(editor.Drivers.Single(d => d.Name == "Kurier 1"), "Kurier 2");
+
+        Assert.Equal(["Kurier 1", "Kurier 2", "Standard"], editor.Drivers.Select(d => d.Name));
+    }
+
+    [Fact]
     public void OpenOrdersArePaidCancelledWithAStornoTicketAndDeleted()
     {
         var db = TestEnv.FreshDatabase();

@@ -35,13 +35,18 @@ public partial class MainForm : Form
         return form;
     }
 
+    private Models.CallEntry? _newestListedCall;
+
     /// <summary>
-    /// Brings the chip of the call being served (the one taken last) into view after the call
-    /// list is rebuilt.
+    /// Brings into view, after the call list is rebuilt, the chip of a call that has just landed
+    /// (the newest, listed first), else the chip of the call being served (the one taken last).
     /// </summary>
     private void RefreshHereChip()
     {
-        var chip = _callListPanel?.Controls.OfType<CallChip>().FirstOrDefault(c => ReferenceEquals(c.Entry, _currentCall));
+        var newest = _calls.FirstOrDefault();
+        var shown = ReferenceEquals(newest, _newestListedCall) ? _currentCall : newest;
+        _newestListedCall = newest;
+        var chip = _callListPanel?.Controls.OfType<CallChip>().FirstOrDefault(c => ReferenceEquals(c.Entry, shown));
         if (chip != null) _callListPanel!.ScrollControlIntoView(chip);
     }
 }

@@ -154,6 +154,29 @@ public class CallTests
         finally { TestEnv.Call(form, "StopCallSources"); }
     }
 
+    [Fact]
+    public void ANewCallsChipIsInViewAfterTheLastChipWasTaken()
+    {
+        TestEnv.FreshDatabase();
+        using var form = NewForm();
+        try
+        {
+            form.Show();
+            var strip = TestEnv.Get<Panel>(form, "_callListPanel");
+            Controls.CallChip Chip(string phone) => strip.Controls.OfType<Controls.CallChip>().Single(c => c.Entry.Phone == phone);
+            for (var i = 1; i <= 5; i++) TestEnv.Call(form, "OnIncomingCall", $"061000000{i}", "FritzBox");
+            TestEnv.Call(Chip("0610000001"), "OnClick", EventArgs.Empty);
+            Assert.True(strip.ClientRectangle.Contains(Chip("0610000001").Bounds));
+
+            TestEnv.Call(form, "OnIncomingCall", "0610000006", "FritzBox");
+
+            Assert.True(strip.ClientRectangle.Contains(Chip("0610000006").Bounds));
+            TestEnv.Call(Chip("0610000006"), "OnClick", EventArgs.Empty);
+            Assert.Equal("0610000006", TestEnv.Get<TextBox>(form, "_phoneBox").Text);
+        }
+        finally { TestEnv.Call(form, "StopCallSources"); }
+    }
+
     [Theory]
     [InlineData("", "false", "false", "FritzBox Caller ID")]
     [InlineData("", "true", "true", "VoIP SIP")]

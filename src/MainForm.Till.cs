@@ -78,10 +78,10 @@ public partial class MainForm : Form
         var table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, BackColor = Theme.CenterBg };
         card.Controls.Add(table);
         AddRow(table, SectionTitle(L10n.T("Menu"), L10n.T("TodaySelect")), 30);
-        AddRow(table, _categoriesBar = TileFlow(), 52);
+        AddRow(table, _categoriesBar = BarFlow(), 52, autoSize: true);
         AddRow(table, _productsPanel = TileFlow(), 58, true);
         AddRow(table, SectionTitle(L10n.T("Extras"), L10n.T("SubtitleExtras")), 30);
-        AddRow(table, _extraGroupBar = TileFlow(), 50);
+        AddRow(table, _extraGroupBar = BarFlow(), 50, autoSize: true);
         AddRow(table, _extrasPanel = TileFlow(), 42, true);
         return card;
     }
@@ -154,9 +154,9 @@ public partial class MainForm : Form
     private static RoundedPanel Card(Color back, Padding margin) =>
         new() { Dock = DockStyle.Fill, BackColor = back, Radius = 12, Margin = margin, Padding = new Padding(14, 10, 14, 12) };
 
-    private static void AddRow(TableLayoutPanel table, Control control, float size, bool percent = false)
+    private static void AddRow(TableLayoutPanel table, Control control, float size, bool percent = false, bool autoSize = false)
     {
-        table.RowStyles.Add(new RowStyle(percent ? SizeType.Percent : SizeType.Absolute, size));
+        table.RowStyles.Add(new RowStyle(percent ? SizeType.Percent : autoSize ? SizeType.AutoSize : SizeType.Absolute, size));
         table.Controls.Add(control, 0, table.RowCount++);
     }
 
@@ -169,6 +169,15 @@ public partial class MainForm : Form
 
     private static FlowLayoutPanel TileFlow() =>
         new() { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.CenterBg, Margin = new Padding(0), Padding = new Padding(0, 4, 0, 0) };
+
+    /// <summary>The categories or extra groups: as high as their wrapped tiles need, so every tile stays in view.</summary>
+    private static FlowLayoutPanel BarFlow()
+    {
+        var bar = TileFlow();
+        bar.AutoScroll = false;
+        bar.AutoSize = true;
+        return bar;
+    }
 
     private static Control SectionTitle(string title, string subtitle)
     {

@@ -1,3 +1,4 @@
+using ModernPos.Controls;
 using ModernPos.Data;
 using ModernPos.Forms;
 using ModernPos.Models;
@@ -30,6 +31,36 @@ public class MenuTests
         Assert.Contains(TestEnv.Get<List<Category>>(form, "_categories"), c => c.Name == "Suppen" && c.KitchenPrintEnabled);
         var calzone = Assert.Single(repo.GetProductsByCategory(category.Result.Id));
         Assert.Equal(("Calzone", "P028", 19m, 19m), (calzone.Name, calzone.Code, calzone.PriceFor(OrderMode.Delivery), calzone.PriceFor(OrderMode.Abholung)));
+    }
+
+    [Fact]
+    public void EveryCategoryAndExtraGroupTileStaysInViewOnTheMainScreen()
+    {
+        var repo = new MenuRepository(TestEnv.FreshDatabase());
+        using var form = new MainForm();
+        form.Show();
+        var starters = repo.InsertCategory(new Category { Name = "Vorspeisen", SortOrder = 8, IsActive = true });
+        repo.InsertCategory(new Category { Name = "Suppen", SortOrder = 7, IsActive = true });
+        repo.InsertProduct(new Product { CategoryId = starters, Code = "P028", Name = "Bruschetta" });
+        foreach (var name in new[] { "Saucen", "Beilagen" }) repo.InsertExtraGroup(new ExtraGroupInfo { Name = name, SortOrder = 50, IsActive = true });
+        TestEnv.Call(form, "ReloadMenu");
+        void AllInView(string bar, int count)
+        {
+            var flow = TestEnv.Get<FlowLayoutPanel>(form, bar);
+            Assert.Equal(count, flow.Controls.Count);
+            Assert.All(flow.Controls.Cast<ActionButton>(), tile => Assert.True(flow.ClientRectangle.Contains(tile.Bounds), tile.Label));
+            Assert.True(flow.Parent!.ClientRectangle.Contains(flow.Bounds));
+        }
+        AllInView("_categoriesBar", 8);
+        AllInView("_extraGroupBar", 5);
+
+        var starterTile = TestEnv.Get<FlowLayoutPanel>(form, "_categoriesBar").Controls.Cast<ActionButton>().Single(t => t.Label == "Vorspeisen");
+        var press = new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0);
+        TestEnv.Call(starterTile, "OnMouseDown", press);
+        TestEnv.Call(starterTile, "OnMouseUp", press);
+
+        AllInView("_categoriesBar", 8);
+        Assert.Equal("Bruschetta\n0.00", Assert.Single(TestEnv.Get<FlowLayoutPanel>(form, "_productsPanel").Controls.Cast<ActionButton>()).Label);
     }
 
     [Fact]

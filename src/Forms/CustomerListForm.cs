@@ -46,17 +46,7 @@ public sealed class CustomerListForm : Form
         Controls.Add(root);
 
         // Zeile 0: Header
-        var header = new Label
-        {
-            Text = "Kunden",
-            Dock = DockStyle.Fill,
-            BackColor = Theme.HeaderBg,
-            ForeColor = Color.White,
-            Font = new Font(Theme.FontFamily, 16f, FontStyle.Bold),
-            TextAlign = ContentAlignment.MiddleLeft,
-            Padding = new Padding(20, 0, 0, 0)
-        };
-        root.Controls.Add(header, 0, 0);
+        root.Controls.Add(FormChrome.DialogTitle("Kunden"), 0, 0);
 
         // Zeile 1: Suche
         var searchPanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(20, 10, 20, 10) };

@@ -50,7 +50,11 @@ public sealed class VoipSipService : IDisposable
         {
             // Resolution and socket creation happen on the worker, so DNS failures surface as a
             // status message rather than as exceptions from Start.
-            _registrarEndPoint = await ResolveRegistrarAsync(_registrar, _port, ct);
+            // A Stop during the lookup ends this worker here, before it takes the shared endpoint
+            // and socket fields that a restarted worker uses.
+            var registrarEndPoint = await ResolveRegistrarAsync(_registrar, _port, ct);
+            ct.ThrowIfCancellationRequested();
+            _registrarEndPoint = registrarEndPoint;
             _udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
             // One Call-ID is kept for all REGISTERs of this run, so the registrar treats refreshes
             // as the same registration.
@@ -100,6 +104,8 @@ public sealed class VoipSipService : IDisposable
     {
         // Erst ohne Authentifizierung registrieren. Wenn der Registrar 401/407 liefert,
         // wird automatisch ein Digest-Authorization-Header nachgesendet.
+        // Every REGISTER of the run, refreshes included, carries a higher CSeq than the one before.
+        _cseq++;
         await SendAsync(BuildRegisterMessage(null), ct);
         // Only the registrar's final answers end the wait. Provisional replies such as 100 are
         // handled as ordinary messages. After seven seconds null is returned.
@@ -122,8 +128,8 @@ public sealed class VoipSipService : IDisposable
             return;
         }
 
-        // Both WWW-Authenticate (401) and Proxy-Authenticate (407) challenges are read. Only realm
-        // and nonce are used, so a qop challenge gets an answer without cnonce or nc.
+        // Both WWW-Authenticate (401) and Proxy-Authenticate (407) challenges are read. Only realm,
+        // nonce and the header's kind are used, so a qop challenge gets an answer without cnonce or nc.
         var auth = ParseAuthentication(first);
         if (auth == null)
         {
@@ -148,6 +154,8 @@ public sealed class VoipSipService : IDisposable
         }
         else
         {
+            // A rejection is tried again at the next refresh, not on every loop pass.
+            if (second != null) _lastRegister = DateTime.UtcNow;
             var firstLine = second?.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).FirstOrDefault() ?? "keine Antwort";
             Status(false, "VoIP SIP: Registrierung fehlgeschlagen (" + firstLine + ")");
         }
@@ -265,7 +273,16 @@ public sealed class VoipSipService : IDisposable
             var hasData = _udp.Client.Poll(ms, SelectMode.SelectRead);
             if (!hasData) continue;
 
-            var result = await _udp.ReceiveAsync(ct);
+            UdpReceiveResult result;
+            try
+            {
+                result = await _udp.ReceiveAsync(ct);
+            }
+            catch (SocketException se) when (se.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                // As in the main loop, an ICMP unreachable reported as a reset is no fatal error.
+                continue;
+            }
             var text = Encoding.UTF8.GetString(result.Buffer);
             // Only a registrar reply that matches the predicate ends the wait. Any other datagram,
             // including an INVITE, still goes through normal handling so calls are not lost during
@@ -294,7 +311,8 @@ public sealed class VoipSipService : IDisposable
         var ha1 = Md5Hex($"{_username}:{challenge.Realm}:{_password}");
         var ha2 = Md5Hex($"REGISTER:{uri}");
         var response = Md5Hex($"{ha1}:{challenge.Nonce}:{ha2}");
-        return $"Authorization: Digest username=\"{_username}\", realm=\"{challenge.Realm}\", nonce=\"{challenge.Nonce}\", uri=\"{uri}\", response=\"{response}\", algorithm=MD5";
+        // A proxy's 407 challenge is answered in Proxy-Authorization, a registrar's 401 in Authorization.
+        return $"{(challenge.Proxy ? "Proxy-Authorization" : "Authorization")}: Digest username=\"{_username}\", realm=\"{challenge.Realm}\", nonce=\"{challenge.Nonce}\", uri=\"{uri}\", response=\"{response}\", algorithm=MD5";
     }
 
     private static SipAuthChallenge? ParseAuthentication(string response)
@@ -305,7 +323,7 @@ public sealed class VoipSipService : IDisposable
         if (header == null) return null;
         var realm = Regex.Match(header, "realm=\"(?<value>[^\"]+)\"", RegexOptions.IgnoreCase).Groups["value"].Value;
         var nonce = Regex.Match(header, "nonce=\"(?<value>[^\"]+)\"", RegexOptions.IgnoreCase).Groups["value"].Value;
-        return string.IsNullOrWhiteSpace(realm) || string.IsNullOrWhiteSpace(nonce) ? null : new SipAuthChallenge(realm, nonce);
+        return string.IsNullOrWhiteSpace(realm) || string.IsNullOrWhiteSpace(nonce) ? null : new SipAuthChallenge(realm, nonce, header.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase));
     }
 
     private static string ExtractCallerNumber(string message)
@@ -403,5 +421,5 @@ public sealed class VoipSipService : IDisposable
 
     public void Dispose() => Stop();
 
-    private sealed record SipAuthChallenge(string Realm, string Nonce);
+    private sealed record SipAuthChallenge(string Realm, string Nonce, bool Proxy);
 }

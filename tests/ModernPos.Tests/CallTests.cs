@@ -65,9 +65,10 @@ public class CallTests
     }
 
     [Theory]
-    [InlineData("geheim", "VoIP SIP: verbunden mit 127.0.0.1:")]
-    [InlineData("falsch", "VoIP SIP: Registrierung fehlgeschlagen (SIP/2.0 403 Forbidden)")]
-    public void VoipRegistersWithDigestAndTakesInvitesFromRegistrarOnly(string password, string status)
+    [InlineData("geheim", false, "VoIP SIP: verbunden mit 127.0.0.1:")]
+    [InlineData("geheim", true, "VoIP SIP: verbunden mit 127.0.0.1:")]
+    [InlineData("falsch", false, "VoIP SIP: Registrierung fehlgeschlagen (SIP/2.0 403 Forbidden)")]
+    public void VoipRegistersWithDigestAndTakesInvitesFromRegistrarOnly(string password, bool proxy, string status)
     {
         var db = TestEnv.FreshDatabase();
         using var registrar = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
@@ -77,12 +78,24 @@ public class CallTests
         new SettingsRepository(db).Set("VoipUsername", "kasse");
         new SettingsRepository(db).Set("VoipPassword", password);
         IPEndPoint? contact = null;
-        _ = Task.Run(() => ServeRegister(registrar, ep => contact = ep));
+        var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        _ = Task.Run(() => ServeRegister(registrar, proxy, requests, ep => contact = ep));
         using var form = NewForm();
         try
         {
             WaitFor(() => Line(form, "_voipLine").StartsWith(status));
-            if (password != "geheim") return;
+            if (password != "geheim")
+            {
+                // A rejected registration waits for the next refresh instead of trying again at once.
+                Thread.Sleep(2500);
+                Assert.Equal(2, requests.Count);
+                return;
+            }
+            // A refresh (due after four minutes) registers again with a higher CSeq each time.
+            TestEnv.Set(TestEnv.Get<VoipSipService>(form, "_voip"), "_lastRegister", DateTime.MinValue);
+            WaitFor(() => requests.Count == 4);
+            var cseqs = requests.Select(r => int.Parse(Regex.Match(r, "CSeq: (\\d+)").Groups[1].Value)).ToList();
+            Assert.Equal(cseqs.Distinct().OrderBy(c => c), cseqs);
 
             using var stranger = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
             Send(stranger, contact!, Invite("0449999999"));
@@ -215,10 +228,11 @@ public class CallTests
     }
 
     /// <summary>
-    /// The registrar: challenges a REGISTER without credentials, then answers 200 when the digest
-    /// over user "kasse", password "geheim" and the request's own URI matches, else 403.
+    /// The registrar (or, with proxy, a proxy that answers 407 and reads Proxy-Authorization):
+    /// challenges a REGISTER without credentials, then answers 200 when the digest over user
+    /// "kasse", password "geheim" and the request's own URI matches, else 403.
     /// </summary>
-    private static void ServeRegister(UdpClient registrar, Action<IPEndPoint> registered)
+    private static void ServeRegister(UdpClient registrar, bool proxy, System.Collections.Concurrent.ConcurrentQueue<string> requests, Action<IPEndPoint> registered)
     {
         const string realm = "pbx", nonce = "4f2a9c";
         try
@@ -227,10 +241,12 @@ public class CallTests
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 var request = Encoding.UTF8.GetString(registrar.Receive(ref from));
+                requests.Enqueue(request);
                 var uri = Regex.Match(request, "^REGISTER (\\S+)").Groups[1].Value;
-                var response = Regex.Match(request, "response=\"(\\w+)\"").Groups[1].Value;
+                var response = Regex.Match(request, $"(?m)^{(proxy ? "Proxy-" : "")}Authorization: .*response=\"(\\w+)\"").Groups[1].Value;
                 var expected = Md5($"{Md5($"kasse:{realm}:geheim")}:{nonce}:{Md5("REGISTER:" + uri)}");
-                var answer = response.Length == 0 ? $"401 Unauthorized\r\nWWW-Authenticate: Digest realm=\"{realm}\", nonce=\"{nonce}\""
+                var answer = response.Length == 0 ? (proxy ? "407 Proxy Authentication Required\r\nProxy-" : "401 Unauthorized\r\nWWW-")
+                        + $"Authenticate: Digest realm=\"{realm}\", nonce=\"{nonce}\""
                     : response == expected ? "200 OK" : "403 Forbidden";
                 if (answer == "200 OK") registered(from);
                 Send(registrar, from, $"SIP/2.0 {answer}\r\nCSeq: 2 REGISTER\r\nContent-Length: 0\r\n\r\n");

@@ -387,8 +387,8 @@ public sealed class MenuSyncService
 
     /// <summary>
     /// Tries a JSON number first. Strings have "CHF" removed, then are parsed as invariant culture
-    /// and then as de-CH, so "CHF 12.50" gives 12.50. A field that cannot be read moves on to the
-    /// next name.
+    /// with a comma read as the decimal point and no thousands separator, and then as de-CH, so
+    /// "CHF 12.50" and "12,50" give 12.50. A field that cannot be read moves on to the next name.
     /// </summary>
     private static decimal GetDecimal(JsonElement e, params string[] names)
     {
@@ -397,7 +397,7 @@ public sealed class MenuSyncService
             {
                 if (v.ValueKind == JsonValueKind.Number && v.TryGetDecimal(out var n)) return n;
                 var s = v.ToString().Replace("CHF", "", StringComparison.OrdinalIgnoreCase).Trim();
-                if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out n)) return n;
+                if (decimal.TryParse(s.Replace(',', '.'), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out n)) return n;
                 if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.GetCultureInfo("de-CH"), out n)) return n;
             }
         return 0;

@@ -142,7 +142,7 @@ public class MenuTests
               """
             : """
               {"products": [
-                {"product_external_id": 10, "category_external_id": 1, "code": "MAR", "name": "Margherita", "price": "CHF 15.50"},
+                {"product_external_id": 10, "category_external_id": 1, "code": "MAR", "name": "Margherita", "price": "CHF 15.50", "pickup_price": "12,50"},
                 {"id": 11, "category_id": 2, "code": "mar", "name": "Marinara", "price": "1'250.50", "pickup_price": 11, "extra_selection_mode": "cart"},
                 {"id": 12, "category_id": 9, "name": "Tiramisu", "price": 7, "show_extras_on_add": 1},
                 {"id": 13, "category_id": 3, "code": "WAS", "name": "Wasser", "price": 3, "extra_selection_mode": "none", "show_extras_on_add": true}]}
@@ -156,7 +156,7 @@ public class MenuTests
         Assert.Equal([(1, "Pizza"), (3, "Kategorie 3"), (9, "Kategorie 9")],
             TestEnv.Get<List<Category>>(form, "_categories").Select(c => (c.Id, c.Name)));
         Assert.Equal([
-                (1, "MAR", "Margherita", 15.50m, 15.50m, "Keine"),
+                (1, "MAR", "Margherita", 15.50m, 12.50m, "Keine"),
                 (1, "mar-11", "Marinara", 1250.50m, 11m, "Warenkorb"),
                 (3, "WAS", "Wasser", 3m, 3m, "Keine"),
                 (9, "WEB003", "Tiramisu", 7m, 7m, "Direkt")],

@@ -215,10 +215,14 @@ public sealed class CustomerListForm : Form
         }
 
         // Blank lines are dropped before the first line is used to detect the delimiter and the
-        // header.
-        var lines = File.ReadAllLines(dlg.FileName, Encoding.UTF8)
-            .Where(line => !string.IsNullOrWhiteSpace(line))
-            .ToList();
+        // header. A quoted field may hold line breaks, as the export writes a note: a line that
+        // leaves a quote open goes on with the next one.
+        var lines = new List<string>();
+        foreach (var line in File.ReadAllLines(dlg.FileName, Encoding.UTF8))
+        {
+            if (lines.Count > 0 && lines[^1].Count(ch => ch == '"') % 2 == 1) lines[^1] += Environment.NewLine + line;
+            else if (!string.IsNullOrWhiteSpace(line)) lines.Add(line);
+        }
 
         if (lines.Count == 0)
         {

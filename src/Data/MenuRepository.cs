@@ -351,9 +351,9 @@ public sealed class MenuRepository
             cmd.Parameters.AddWithValue("$n", group.Name); cmd.Parameters.AddWithValue("$o", group.SortOrder); cmd.Parameters.AddWithValue("$a", group.IsActive ? 1 : 0); cmd.Parameters.AddWithValue("$id", group.Id);
             cmd.ExecuteNonQuery();
         }
-        // Extras are only renamed when the name differs ignoring case, so a change in letter case
-        // alone updates the group row but leaves the extras' GroupName text unchanged.
-        if (!string.Equals(oldName, group.Name, StringComparison.OrdinalIgnoreCase))
+        // Extras are renamed whenever the name differs, a change in letter case alone included, as
+        // they are matched to their group by the exact name.
+        if (!string.Equals(oldName, group.Name, StringComparison.Ordinal))
         {
             using var cmd2 = c.CreateCommand();
             cmd2.Transaction = tx;

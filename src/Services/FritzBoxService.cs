@@ -34,21 +34,23 @@ public sealed class FritzBoxService : IDisposable
     {
         while (!ct.IsCancellationRequested)
         {
+            // This loop closes only its own client: after a restart _client is the new loop's.
+            TcpClient? client = null;
             try
             {
                 StatusChanged?.Invoke(false, $"Verbinde {host}:1012…");
-                _client = new TcpClient();
-                using (ct.Register(() => { try { _client?.Close(); } catch { } }))
-                    await _client.ConnectAsync(host, 1012, ct);
+                _client = client = new TcpClient();
+                using (ct.Register(() => { try { client.Close(); } catch { } }))
+                    await client.ConnectAsync(host, 1012, ct);
                 StatusChanged?.Invoke(true, "FritzBox · verbunden");
 
-                using var reader = new StreamReader(_client.GetStream());
+                using var reader = new StreamReader(client.GetStream());
                 while (!ct.IsCancellationRequested && await reader.ReadLineAsync(ct) is { } line)
                     HandleLine(line);
             }
             catch (OperationCanceledException) { StatusChanged?.Invoke(false, "FritzBox · getrennt"); break; }
             catch (Exception ex) { StatusChanged?.Invoke(false, $"FritzBox · warte ({Trim(ex.Message)})"); }
-            finally { try { _client?.Close(); } catch { } _client?.Dispose(); _client = null; }
+            finally { try { client?.Close(); } catch { } client?.Dispose(); Interlocked.CompareExchange(ref _client, null, client); }
 
             try { await Task.Delay(TimeSpan.FromSeconds(3), ct); } catch (OperationCanceledException) { break; }
         }

@@ -33,7 +33,7 @@ public partial class MainForm : Form
         _callLed = new Panel { Size = new Size(12, 12), Location = new Point(0, 5), BackColor = Theme.Danger };
         ApplyRoundedRegion(_callLed, 6);
         monitor.Controls.Add(_callLed);
-        monitor.Controls.Add(HeaderLabel(L10n.T("KassiererLabel"), 20, 0, 9f, FontStyle.Bold, Theme.TextDim));
+        monitor.Controls.Add(HeaderLabel(L10n.T("CallMonitorLabel"), 20, 0, 9f, FontStyle.Bold, Theme.TextDim));
         _fritzLine = HeaderLabel(_fritzMsg, 0, 24, 9f, FontStyle.Regular, Theme.TextDim);
         _voipLine = HeaderLabel(_voipMsg, 0, 44, 9f, FontStyle.Regular, Theme.TextDim);
         _capiLine = HeaderLabel(_capiMsg, 0, 64, 9f, FontStyle.Regular, Theme.TextDim);

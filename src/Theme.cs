@@ -232,8 +232,8 @@ public static class Theme
     // ----- Schriften -----
     public static readonly string FontFamily     = "Segoe UI";
     public static readonly string FontFamilyBold = "Segoe UI Semibold";
-    public static readonly string FontIcon1      = "Segoe Fluent Icons";
-    public static readonly string FontIcon2      = "Segoe MDL2 Assets";
+    public static readonly string FontIcon       = "Segoe Fluent Icons";
+    public static readonly string FontIconFallback = "Segoe MDL2 Assets";
 
     /// <summary>
     /// Every read creates a new Font, so reading Theme.H1 twice gives two objects. The caller owns

@@ -239,7 +239,7 @@ public sealed class CustomerListForm : Form
         // "nummer" is read as data.
         bool hasHeader = normalizedHeader.Contains("telefon") || normalizedHeader.Contains("phone");
         // Without a header, the field count of the first line picks the fixed column layout.
-        var columnMap = hasHeader ? HeaderMap(normalizedHeader) : NoHeaderMap(ParseCsvLine(lines[0], delimiter).Count);
+        var columnMap = hasHeader ? HeaderMap(normalizedHeader) : NoHeaderMap(headerLine.Count);
 
         int imported = 0;
         int skipped = 0;

@@ -11,7 +11,7 @@ public sealed partial class ReceiptPrinter
     /// shop bills it).
     /// </summary>
     public bool PrintOnlineOrder(OnlineOrder order, out string error) =>
-        PrintText(BuildOnlineOrderText(order, PrintLayout.FromName(_settings.Get("PrinterPaper1", "80mm")).LineWidth), out error);
+        PrintText(BuildOnlineOrderText(order, Layout.LineWidth), out error);
 
     /// <summary>
     /// The ticket text, width characters a line: title, order, customer, items with their

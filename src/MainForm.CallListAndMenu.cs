@@ -278,7 +278,7 @@ public partial class MainForm : Form
         var path = Path.Combine(AppContext.BaseDirectory, "Docs", "UserManual", fileName);
         if (!File.Exists(path))
         {
-            // Entwicklungsstart aus bin/.../net10.0 oder älterem net9.0-Ordner:
+            // Entwicklungsstart aus bin/Debug/net48:
             // drei Ordner nach oben liegt das Projektverzeichnis.
             path = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "Docs", "UserManual", fileName));
         }
